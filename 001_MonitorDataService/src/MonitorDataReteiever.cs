@@ -1,3 +1,4 @@
+using MonitorDataService = Website.MonitorDataService.Classes;
 using System;
 using System.Collections.Generic;
 using System.Data;

@@ -1,4 +1,6 @@
+using MonitorDataService = Website.MonitorDataService.Classes;
 using System;
+using Website.MonitorDataService;
 using System.Linq;
 using System.Web;
 using System.Web.Security;

@@ -1,4 +1,5 @@
 using System;
+using Website.MonitorDataService;
 using System.Web;
 using System.Web.Security;
 using System.Web.UI;

@@ -47,8 +47,9 @@ namespace Website.MonitorDataService
 
         public SetupProperties Get()
         {
-            
-            // Throws when the file is missing, because this call is outside the try block.
+            // Before setup has saved anything there is no file: defaults, with no database path.
+            if (!File.Exists(configurationPath))
+                return new SetupProperties();
             FileStream fileReader = File.OpenRead(configurationPath);
             XmlTextReader reader = new XmlTextReader(fileReader);
             // DTDs are refused and external resolution is turned off, so the XML cannot pull in

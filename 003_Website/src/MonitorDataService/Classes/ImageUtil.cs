@@ -31,7 +31,7 @@ namespace Website.MonitorDataService.Classes
             else if (secondFileExist)
                 errorPath = errorImagePath;
             else
-                errorPath = HttpContext.Current.Server.MapPath("~/") + @"images\noimagefound.gif";
+                errorPath = Path.Combine(HttpContext.Current.Server.MapPath("~/"), "images", "noimagefound.gif");
 
 
            

@@ -1,0 +1,124 @@
+using System;
+using System.Collections.Generic;
+using System.Data.SQLite;
+using System.IO;
+using System.Web;
+using System.Web.SessionState;
+
+namespace Website.Tests
+{
+    /// <summary>
+    /// A monitor database made from the site's own schema in a temporary folder, and a web request
+    /// context whose session points the site at it, as Setup's saved path does.
+    /// </summary>
+    public class TestDatabase : IDisposable
+    {
+        public static readonly string[] Channels = { "ch1", "ch2", "aux1", "aux2", "aux3", "aux4", "aux5" };
+        public readonly string Folder = Path.Combine(Path.GetTempPath(), "monitor-test-" + Guid.NewGuid().ToString("N"));
+        public readonly string DatabasePath;
+        private readonly SQLiteConnection connection;
+
+        public static string SiteRoot
+        {
+            get
+            {
+                string dir = AppDomain.CurrentDomain.BaseDirectory;
+                while (!Directory.Exists(Path.Combine(dir, "003_Website")))
+                    dir = Path.GetDirectoryName(dir.TrimEnd('/'));
+                return Path.Combine(dir, "003_Website", "src");
+            }
+        }
+
+        public TestDatabase()
+        {
+            Directory.CreateDirectory(Folder);
+            DatabasePath = Path.Combine(Folder, "monitor.db");
+            connection = new SQLiteConnection("Data Source=" + DatabasePath);
+            connection.Open();
+            Execute(File.ReadAllText(Path.Combine(SiteRoot, "App_Data", "schema.sql")));
+            UseRequest("http://localhost/MonitorDataService/MonitorDataService.asmx");
+        }
+
+        /// <summary>Gives the code an HttpContext with a session and the request URL, as a web request does.</summary>
+        public HttpContext UseRequest(string url)
+        {
+            HttpContext context = new HttpContext(new HttpRequest("", url, ""), new HttpResponse(new StringWriter()));
+            SessionStateUtility.AddHttpSessionStateToContext(context, new HttpSessionStateContainer("test",
+                new SessionStateItemCollection(), new HttpStaticObjectsCollection(), 20, true,
+                HttpCookieMode.UseCookies, SessionStateMode.InProc, false));
+            context.Session["DATABASE_PATH"] = DatabasePath;
+            HttpContext.Current = context;
+            return context;
+        }
+
+        public void Execute(string sql, params object[] values)
+        {
+            using (SQLiteCommand command = new SQLiteCommand(sql, connection))
+            {
+                for (int i = 0; i < values.Length; i++)
+                    command.Parameters.AddWithValue("@p" + i, values[i]);
+                command.ExecuteNonQuery();
+            }
+        }
+
+        public void Application(string applicationID, string totalPanelChannel, double kwhCost, int monthlyTarget)
+        {
+            Execute("INSERT INTO applications VALUES (@p0, @p1, @p2, @p3)", applicationID, totalPanelChannel, kwhCost, monthlyTarget);
+        }
+
+        /// <summary>One device of the application; each channel's alias is its name after the prefix.</summary>
+        public void Device(string applicationID, int address, bool primary, string aliasPrefix)
+        {
+            List<string> columns = new List<string> { "applicationid", "deviceaddress", "isprimarydevice" };
+            List<object> values = new List<object> { applicationID, address, primary ? "TRUE" : "FALSE" };
+            foreach (string channel in Channels)
+            {
+                columns.AddRange(new[] { channel + "alias", channel + "image", channel + "desc" });
+                values.AddRange(new object[] { aliasPrefix + channel, "", channel + " of " + address });
+            }
+            Insert("applicationinfo", columns, values);
+        }
+
+        /// <summary>A minute reading: every channel's watts are ch1Watt times its position (1..7), kWh likewise.</summary>
+        public void Minute(int address, DateTime date, double ch1Watt, double ch1Kwh)
+        {
+            List<string> columns = new List<string> { "deviceaddress", "date", "volt", "ch1amps", "ch2amps" };
+            List<object> values = new List<object> { address, date.ToString("yyyy-MM-dd HH:mm:ss"), 120.0, ch1Watt / 120, 2 * ch1Watt / 120 };
+            for (int i = 0; i < Channels.Length; i++)
+            {
+                columns.AddRange(new[] { Channels[i] + "watt", Channels[i] + "kwh" });
+                values.AddRange(new object[] { ch1Watt * (i + 1), ch1Kwh * (i + 1) });
+            }
+            Insert("monitordata_minute", columns, values);
+        }
+
+        /// <summary>An hour's kWh: every channel's value is ch1Kwh times its position (1..7).</summary>
+        public void Hour(int address, DateTime date, double ch1Kwh)
+        {
+            List<string> columns = new List<string> { "deviceaddress", "date" };
+            List<object> values = new List<object> { address, date.ToString("yyyy-MM-dd HH:mm:ss") };
+            for (int i = 0; i < Channels.Length; i++)
+            {
+                columns.Add(Channels[i] + "kwh");
+                values.Add(ch1Kwh * (i + 1));
+            }
+            Insert("monitordata_hourly", columns, values);
+        }
+
+        private void Insert(string table, List<string> columns, List<object> values)
+        {
+            string[] names = new string[values.Count];
+            for (int i = 0; i < names.Length; i++)
+                names[i] = "@p" + i;
+            Execute("INSERT INTO " + table + " (" + string.Join(",", columns) + ") VALUES (" + string.Join(",", names) + ")", values.ToArray());
+        }
+
+        public void Dispose()
+        {
+            connection.Close();
+            SQLiteConnection.ClearAllPools();
+            HttpContext.Current = null;
+            try { Directory.Delete(Folder, true); } catch (IOException) { }
+        }
+    }
+}
