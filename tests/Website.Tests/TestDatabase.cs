@@ -2,15 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Data.SQLite;
 using System.IO;
-using System.Web;
-using System.Web.SessionState;
 
 namespace Website.Tests
 {
-    /// <summary>
-    /// A monitor database made from the site's own schema in a temporary folder, and a web request
-    /// context whose session points the site at it, as Setup's saved path does.
-    /// </summary>
+    /// <summary>A monitor database made from the site's own schema in a temporary folder.</summary>
     public class TestDatabase : IDisposable
     {
         public static readonly string[] Channels = { "ch1", "ch2", "aux1", "aux2", "aux3", "aux4", "aux5" };
@@ -36,19 +31,6 @@ namespace Website.Tests
             connection = new SQLiteConnection("Data Source=" + DatabasePath);
             connection.Open();
             Execute(File.ReadAllText(Path.Combine(SiteRoot, "App_Data", "schema.sql")));
-            UseRequest("http://localhost/MonitorDataService/MonitorDataService.asmx");
-        }
-
-        /// <summary>Gives the code an HttpContext with a session and the request URL, as a web request does.</summary>
-        public HttpContext UseRequest(string url)
-        {
-            HttpContext context = new HttpContext(new HttpRequest("", url, ""), new HttpResponse(new StringWriter()));
-            SessionStateUtility.AddHttpSessionStateToContext(context, new HttpSessionStateContainer("test",
-                new SessionStateItemCollection(), new HttpStaticObjectsCollection(), 20, true,
-                HttpCookieMode.UseCookies, SessionStateMode.InProc, false));
-            context.Session["DATABASE_PATH"] = DatabasePath;
-            HttpContext.Current = context;
-            return context;
         }
 
         public void Execute(string sql, params object[] values)
@@ -117,7 +99,6 @@ namespace Website.Tests
         {
             connection.Close();
             SQLiteConnection.ClearAllPools();
-            HttpContext.Current = null;
             try { Directory.Delete(Folder, true); } catch (IOException) { }
         }
     }

@@ -569,9 +569,7 @@ namespace Website.MonitorDataService
 
             foreach (DataTable t in results.Tables)
             {
-                // The queries return kwh and days and no date column, so Columns["date"] is null
-                // here.
-                t.PrimaryKey = new DataColumn[] { t.Columns["date"] };
+                t.PrimaryKey = new DataColumn[] { t.Columns["days"] };
             }
 
 
@@ -611,7 +609,7 @@ namespace Website.MonitorDataService
 
             foreach (DataTable t in results.Tables)
             {
-                t.PrimaryKey = new DataColumn[] { t.Columns["date"] };
+                t.PrimaryKey = new DataColumn[] { t.Columns["days"] };
             }
 
 
