@@ -21,9 +21,6 @@ namespace Website.Tests
         public ServiceTests(TestSite site)
         {
             this.site = site;
-            db.Application("HOME", "11", 0.2, 300);
-            db.Device("HOME", 1, true, "Main ");
-            db.Device("HOME", 2, false, "Shed ");
             site.Configure(db.DatabasePath);
             service = new ServiceClient(site);
         }

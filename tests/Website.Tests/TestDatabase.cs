@@ -5,7 +5,11 @@ using System.IO;
 
 namespace Website.Tests
 {
-    /// <summary>A monitor database made from the site's own schema in a temporary folder.</summary>
+    /// <summary>
+    /// A monitor database made from the site's own schema in a temporary folder, holding the
+    /// application HOME (total panel channel 11, 0.2 a kWh, target 300 kWh a month) with its
+    /// primary device 1 (aliases "Main ch1"...) and device 2 ("Shed ch1"...).
+    /// </summary>
     public class TestDatabase : IDisposable
     {
         public static readonly string[] Channels = { "ch1", "ch2", "aux1", "aux2", "aux3", "aux4", "aux5" };
@@ -31,6 +35,9 @@ namespace Website.Tests
             connection = new SQLiteConnection("Data Source=" + DatabasePath);
             connection.Open();
             Execute(File.ReadAllText(Path.Combine(SiteRoot, "App_Data", "schema.sql")));
+            Execute("INSERT INTO applications VALUES ('HOME', '11', 0.2, 300)");
+            Device(1, true, "Main ");
+            Device(2, false, "Shed ");
         }
 
         public void Execute(string sql, params object[] values)
@@ -43,16 +50,11 @@ namespace Website.Tests
             }
         }
 
-        public void Application(string applicationID, string totalPanelChannel, double kwhCost, int monthlyTarget)
-        {
-            Execute("INSERT INTO applications VALUES (@p0, @p1, @p2, @p3)", applicationID, totalPanelChannel, kwhCost, monthlyTarget);
-        }
-
         /// <summary>One device of the application; each channel's alias is its name after the prefix.</summary>
-        public void Device(string applicationID, int address, bool primary, string aliasPrefix)
+        private void Device(int address, bool primary, string aliasPrefix)
         {
             List<string> columns = new List<string> { "applicationid", "deviceaddress", "isprimarydevice" };
-            List<object> values = new List<object> { applicationID, address, primary ? "TRUE" : "FALSE" };
+            List<object> values = new List<object> { "HOME", address, primary ? "TRUE" : "FALSE" };
             foreach (string channel in Channels)
             {
                 columns.AddRange(new[] { channel + "alias", channel + "image", channel + "desc" });
