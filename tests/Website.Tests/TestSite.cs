@@ -49,7 +49,9 @@ namespace Website.Tests
                         if (client.GetAsync(BaseUrl + "Error.aspx").Result.StatusCode == HttpStatusCode.OK)
                             break;
                     }
-                    catch (AggregateException) when (DateTime.Now < until && !server.HasExited) { }
+                    catch (AggregateException) { }
+                    if (DateTime.Now > until || server.HasExited)
+                        throw new TimeoutException("start.sh did not serve the site");
                 }
         }
 
