@@ -57,21 +57,11 @@ namespace System.Web.UI.DataVisualization.Charting
             Rectangle plot = new Rectangle(40, 10, Math.Max(Width - 50, 1), Math.Max(Height - 40, 1));
 
             // x by value when every point has one (dates, numbers), else by position.
-            bool byValue = true;
+            bool byValue = Series.TrueForAll(series => series.Points.TrueForAll(point => !double.IsNaN(point.XValue)));
             SortedSet<double> xs = new SortedSet<double>();
             foreach (Series series in Series)
                 for (int i = 0; i < series.Points.Count; i++)
-                {
-                    byValue &= !double.IsNaN(series.Points[i].XValue);
-                    xs.Add(i);
-                }
-            if (byValue)
-            {
-                xs.Clear();
-                foreach (Series series in Series)
-                    foreach (DataPoint point in series.Points)
-                        xs.Add(point.XValue);
-            }
+                    xs.Add(byValue ? series.Points[i].XValue : i);
 
             // Bottom and top of every point, columns of stacked series resting on those before.
             Dictionary<double, double> stackTops = new Dictionary<double, double>();
