@@ -265,10 +265,11 @@ public class MonitorDataReteiever : System.Web.Services.WebService
             {
                
                 // Hourly reads minute data, where the channel value is treated as a running total,
-                // so the hour's use is max minus min; the other periods add up the hourly rows.
+                // so a minute's use is its max minus the previous minute's max (its own min for the
+                // first); the other periods add up the hourly rows.
                 if (dateType == MonitorDataService.DateType.Hourly)
                 {
-                    sql += "max(" + QuoteIdentifier(channel) + ") - min(" + QuoteIdentifier(channel) + ") as " + QuoteIdentifier(channel) + ", ";
+                    sql += "max(" + QuoteIdentifier(channel) + ") - lag(max(" + QuoteIdentifier(channel) + "), 1, min(" + QuoteIdentifier(channel) + ")) over (order by strftime('" + sqlDateTimeFormat + "', date)) as " + QuoteIdentifier(channel) + ", ";
                 }
                 else
                 {
@@ -373,13 +374,13 @@ public class MonitorDataReteiever : System.Web.Services.WebService
 
         DataSet finalResult = new DataSet("FinalResults");
 
-        DataTable result = helpers.GetDataTable(sql, chartInfo.DeviceAddress.ToString());
+        DataTable result = helpers.ConvertColumnToDateTime(helpers.GetDataTable(sql, chartInfo.DeviceAddress.ToString()), "date");
 
         finalResult.Tables.Add(result);
         
         MonitorDataService.ChartInfo[] chartInfos = new MonitorDataService.ChartInfo[1]{chartInfo};
 
-        var results = new MonitorDataService.KWHResults(finalResult, chartInfos, chartWidth, chartHeight, myDateTimeFormat , userDateTime, subtractedDate, dateType, false);
+        var results = new MonitorDataService.KWHResults(finalResult, chartInfos, chartWidth, chartHeight, myDateTimeFormat , subtractedDate, userDateTime, dateType, false);
 
         return results;
 

@@ -20,6 +20,10 @@ public partial class EnabledChannels : System.Web.UI.Page
     }
     protected void Button1_Click(object sender, EventArgs e)
     {
+        if (!Request.IsLocal)
+        {
+            return;
+        }
         Save();
         Response.Redirect("Default.aspx");
     }

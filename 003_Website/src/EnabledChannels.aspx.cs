@@ -24,10 +24,13 @@ namespace Website
 
 
         /// <summary>
-        /// Saving runs before the redirect because Redirect ends the request.
+        /// Saving runs before the redirect because Redirect ends the request. Only local requests
+        /// save, as only they may use Setup.
         /// </summary>
         protected void Button1_Click(object sender, EventArgs e)
         {
+            if (!Request.IsLocal)
+                return;
             Save(); 
             Response.Redirect("Default.aspx"); 
         }

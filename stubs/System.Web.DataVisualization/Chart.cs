@@ -22,7 +22,7 @@ namespace System.Web.UI.DataVisualization.Charting
     public enum BorderSkinStyle { None }
     public enum ChartColorPalette { None, Bright }
 
-    public class Chart
+    public class Chart : IDisposable
     {
         private static readonly Color[] brightColors = { Color.Green, Color.Blue, Color.Purple, Color.Lime, Color.Fuchsia, Color.Teal, Color.Orange, Color.Gray, Color.Aqua, Color.Navy };
 
@@ -49,6 +49,11 @@ namespace System.Web.UI.DataVisualization.Charting
                     if (point.Color.IsEmpty)
                         point.Color = series.Color;
             }
+        }
+
+        /// <summary>SaveImage releases what it draws with, so nothing is left to release here.</summary>
+        public void Dispose()
+        {
         }
 
         public void SaveImage(Stream imageStream)

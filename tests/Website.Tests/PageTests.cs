@@ -59,7 +59,7 @@ namespace Website.Tests
         }
 
         [Fact]
-        public void Setup_shows_the_saved_settings_to_a_local_request()
+        public void Setup_shows_the_saved_settings_to_a_local_request_only()
         {
             site.Configure(db.DatabasePath);
 
@@ -68,6 +68,10 @@ namespace Website.Tests
             Assert.Contains("id=\"ctl00_ContentPlaceHolder1_pnlConfig\"", html);
             Assert.DoesNotContain("id=\"ctl00_ContentPlaceHolder1_pnlError\"", html);
             Assert.Equal(db.DatabasePath, TextBox(html, "txtDBPath"));
+
+            string remote = site.PostFromAnotherMachine("Setup.aspx", new Dictionary<string, string>());
+            Assert.Contains("id=\"ctl00_ContentPlaceHolder1_pnlError\"", remote);
+            Assert.DoesNotContain("id=\"ctl00_ContentPlaceHolder1_pnlConfig\"", remote);
         }
 
         [Fact]
@@ -100,9 +104,13 @@ namespace Website.Tests
             Assert.Equal(14, items.Count);
             Assert.Equal(new[] { "1|ch2", "Main ch2", " checked=\"checked\"" }, new[] { items[1].Groups[3].Value, items[1].Groups[4].Value, items[1].Groups[2].Value });
             Assert.Equal(new[] { "2|aux1", "Shed aux1", "" }, new[] { items[9].Groups[3].Value, items[9].Groups[4].Value, items[9].Groups[2].Value });
+            Dictionary<string, string> save = new Dictionary<string, string> { { Content + "Button1", "Save" } };
 
-            HttpResponseMessage saved = TestSite.PostBack(browser, "EnabledChannels.aspx", html,
-                new Dictionary<string, string> { { Content + "Button1", "Save" } }, items[1].Groups[1].Value);
+            // Like Setup, only a local request may change the settings.
+            site.PostFromAnotherMachine("EnabledChannels.aspx", TestSite.Form(html, save, items[1].Groups[1].Value));
+            Assert.Single(Regex.Matches(site.ConfigurationXml, "<DisabledChannel>"));
+
+            HttpResponseMessage saved = TestSite.PostBack(browser, "EnabledChannels.aspx", html, save, items[1].Groups[1].Value);
 
             Assert.Equal("/Default.aspx", saved.Headers.Location.OriginalString);
             Assert.Equal(2, Regex.Matches(site.ConfigurationXml, "<DisabledChannel>").Count);

@@ -47,6 +47,10 @@ namespace Website.Tests
         [Fact]
         public void GetWattHour_answers_the_latest_reading_and_a_chart()
         {
+            WattResults none = service.GetWattHour("2026-03-04", "10:00:00", 400, 300, Chart(1, "ch1watt"));
+            Assert.Null(none.Watts);
+            AssertPngChart(none.ChartURL);
+
             DateTime start = new DateTime(2026, 3, 4, 10, 0, 0);
             db.Minute(1, start.AddMinutes(10), 500, 1.0);
             db.Minute(1, start.AddMinutes(20), 750, 1.2);
@@ -95,21 +99,21 @@ namespace Website.Tests
             }
         }
 
+        /// <summary>One running-total reading a minute: each minute's energy is its rise over the minute before.</summary>
         [Fact]
         public void GetHourlyKWH_sums_each_minute_of_running_totals()
         {
             DateTime start = new DateTime(2026, 3, 4, 10, 0, 0);
+            db.Minute(1, start.AddMinutes(-1), 100, 0.5);
             db.Minute(1, start.AddMinutes(5), 100, 1.0);
-            db.Minute(1, start.AddSeconds(5 * 60 + 30), 100, 1.4);
-            db.Minute(1, start.AddSeconds(6 * 60 + 10), 100, 2.0);
-            db.Minute(1, start.AddSeconds(6 * 60 + 50), 100, 2.2);
+            db.Minute(1, start.AddMinutes(6), 100, 1.4);
+            db.Minute(1, start.AddMinutes(7), 100, 2.2);
             db.Minute(1, start.AddMinutes(70), 100, 9.0);
-            db.Minute(1, start.AddMinutes(70.5), 100, 19.0);
 
             KWHResults results = service.GetHourlyKWH("2026-03-04", "10", 400, 300, Chart(1, "ch1kwh", "aux1kwh"), false);
 
-            AssertSummary(results.DataSummery[0], "Main ch1", 0.6);
-            AssertSummary(results.DataSummery[1], "Main aux1", 1.8);
+            AssertSummary(results.DataSummery[0], "Main ch1", 1.2);
+            AssertSummary(results.DataSummery[1], "Main aux1", 3.6);
             AssertPngChart(results.ChartURL);
         }
 
@@ -189,7 +193,13 @@ namespace Website.Tests
             KWHResults results = service.GetDaysKWH(Chart(1, "ch1kwh")[0], 400, 300, 3);
 
             AssertSummary(results.DataSummery[0], "Main ch1", 3.0);
-            AssertPngChart(results.ChartURL);
+            using (Bitmap chart = new Bitmap(new MemoryStream(AssertPngChart(results.ChartURL))))
+            {
+                // On the time axis from three days back, the day two days back stands in the left
+                // third and today at the right end, with nothing between.
+                Assert.Equal(Color.White.ToArgb(), chart.GetPixel(285, 200).ToArgb());
+                Assert.NotEqual(Color.White.ToArgb(), chart.GetPixel(355, 200).ToArgb());
+            }
         }
 
         [Fact]
@@ -267,6 +277,12 @@ namespace Website.Tests
 
             db.Execute("UPDATE applications SET totalpanelchannel = @p0", "23");
             Assert.Equal(6.0, service.GetConsumtionDate("HOME", 300, "2026-06-10", 400, 300).ConsumptionData[0].ActualKWH, 6);
+
+            // GetSummary's share of the house: aux1 of device 2 (6) against ch2 of device 1 (2).
+            db.Hour(1, DateTime.Today, 1.0);
+            db.Hour(2, DateTime.Today, 2.0);
+            db.Execute("UPDATE applications SET totalpanelchannel = @p0", "12");
+            Assert.Equal(300, service.GetSummary("HOME", new Channel("aux1", "Shed aux1", 2)).PercentOfTotalHouseConsumption);
         }
 
         [Fact]
@@ -285,6 +301,8 @@ namespace Website.Tests
             DateTime today = DateTime.Today;
             db.Hour(1, today.AddHours(1), 10);
             db.Hour(1, today.AddDays(-1).AddHours(1), 10);
+            Assert.Equal(0, service.GetSummary("HOME", new Channel("aux1", "Shed aux1", 2)).AverageDailyEnergy);
+
             db.Hour(2, today.AddHours(1), 1);
             db.Hour(2, today.AddDays(-1).AddHours(1), 2);
             db.Hour(2, today.AddDays(-10).AddHours(1), 1);

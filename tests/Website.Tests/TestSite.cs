@@ -28,6 +28,7 @@ namespace Website.Tests
     {
         public readonly string Root = Path.Combine(Path.GetTempPath(), "monitor-site-" + Guid.NewGuid().ToString("N"));
         public readonly string BaseUrl;
+        private readonly int fastCgiPort = FreePort();
         private readonly Process server;
 
         public TestSite()
@@ -37,7 +38,7 @@ namespace Website.Tests
             BaseUrl = "http://127.0.0.1:" + port + "/";
             ProcessStartInfo start = new ProcessStartInfo("bash", Path.Combine(TestDatabase.SiteRoot, "..", "..", "start.sh")) { UseShellExecute = false };
             start.EnvironmentVariables["PORT"] = port.ToString();
-            start.EnvironmentVariables["FASTCGI_PORT"] = FreePort().ToString();
+            start.EnvironmentVariables["FASTCGI_PORT"] = fastCgiPort.ToString();
             start.EnvironmentVariables["SITE_ROOT"] = Root;
             start.EnvironmentVariables["DATA_DIR"] = Path.Combine(Root, "App_Data", "run");
             server = Process.Start(start);
@@ -104,6 +105,12 @@ namespace Website.Tests
         /// <summary>Posts the page's form back with its hidden fields, the given fields, and the fields left out removed.</summary>
         public static HttpResponseMessage PostBack(HttpClient browser, string page, string html, Dictionary<string, string> fields, params string[] leftOut)
         {
+            return browser.PostAsync(page, new FormUrlEncodedContent(Form(html, fields, leftOut))).Result;
+        }
+
+        /// <summary>The page's form as PostBack posts it.</summary>
+        public static Dictionary<string, string> Form(string html, Dictionary<string, string> fields, params string[] leftOut)
+        {
             Dictionary<string, string> form = new Dictionary<string, string>();
             foreach (Match input in Regex.Matches(html, "<input[^>]*type=\"(hidden|text|checkbox)\"[^>]*>"))
             {
@@ -116,7 +123,76 @@ namespace Website.Tests
                 form.Remove(name);
             foreach (KeyValuePair<string, string> field in fields)
                 form[field.Key] = field.Value;
-            return browser.PostAsync(page, new FormUrlEncodedContent(form)).Result;
+            return form;
+        }
+
+        /// <summary>
+        /// Posts a form to a page as a client on another machine would reach it through nginx: the
+        /// FastCGI request nginx would send, with that client's address, straight to the server.
+        /// Answers the response's headers and body.
+        /// </summary>
+        public string PostFromAnotherMachine(string page, Dictionary<string, string> form)
+        {
+            byte[] body = new FormUrlEncodedContent(form).ReadAsByteArrayAsync().Result;
+            // REMOTE_ADDR is a documentation address (TEST-NET-1): only named, never reached.
+            Dictionary<string, string> parameters = new Dictionary<string, string>
+            {
+                { "REQUEST_METHOD", "POST" }, { "QUERY_STRING", "" }, { "CONTENT_TYPE", "application/x-www-form-urlencoded" },
+                { "CONTENT_LENGTH", body.Length.ToString() }, { "SCRIPT_NAME", "/" + page }, { "REQUEST_URI", "/" + page },
+                { "DOCUMENT_URI", "/" + page }, { "DOCUMENT_ROOT", Root }, { "SCRIPT_FILENAME", Path.Combine(Root, page) },
+                { "PATH_INFO", "" }, { "SERVER_PROTOCOL", "HTTP/1.1" }, { "GATEWAY_INTERFACE", "CGI/1.1" },
+                { "REMOTE_ADDR", "192.0.2.10" }, { "REMOTE_PORT", "40000" }, { "SERVER_ADDR", "127.0.0.1" },
+                { "SERVER_PORT", new Uri(BaseUrl).Port.ToString() }, { "SERVER_NAME", "127.0.0.1" }, { "HTTP_HOST", new Uri(BaseUrl).Authority },
+            };
+            MemoryStream pairs = new MemoryStream();
+            foreach (KeyValuePair<string, string> parameter in parameters)
+            {
+                byte[] name = System.Text.Encoding.UTF8.GetBytes(parameter.Key), value = System.Text.Encoding.UTF8.GetBytes(parameter.Value);
+                pairs.WriteByte((byte)name.Length);
+                if (value.Length > 127)
+                    pairs.Write(new[] { (byte)(0x80 | value.Length >> 24), (byte)(value.Length >> 16), (byte)(value.Length >> 8), (byte)value.Length }, 0, 4);
+                else
+                    pairs.WriteByte((byte)value.Length);
+                pairs.Write(name, 0, name.Length);
+                pairs.Write(value, 0, value.Length);
+            }
+            using (TcpClient client = new TcpClient("127.0.0.1", fastCgiPort))
+            {
+                NetworkStream stream = client.GetStream();
+                WriteRecord(stream, 1, new byte[] { 0, 1, 0, 0, 0, 0, 0, 0 });
+                WriteRecord(stream, 4, pairs.ToArray());
+                WriteRecord(stream, 4, new byte[0]);
+                WriteRecord(stream, 5, body);
+                WriteRecord(stream, 5, new byte[0]);
+                MemoryStream output = new MemoryStream();
+                for (byte[] header = Read(stream, 8); header[1] != 3; header = Read(stream, 8))
+                {
+                    byte[] content = Read(stream, (header[4] << 8 | header[5]) + header[6]);
+                    if (header[1] == 6)
+                        output.Write(content, 0, header[4] << 8 | header[5]);
+                }
+                return System.Text.Encoding.UTF8.GetString(output.ToArray());
+            }
+        }
+
+        /// <summary>A FastCGI record of request 1: type, then content, which here stays under 64 KiB.</summary>
+        private static void WriteRecord(Stream stream, byte type, byte[] content)
+        {
+            stream.Write(new byte[] { 1, type, 0, 1, (byte)(content.Length >> 8), (byte)content.Length, 0, 0 }, 0, 8);
+            stream.Write(content, 0, content.Length);
+        }
+
+        private static byte[] Read(Stream stream, int count)
+        {
+            byte[] bytes = new byte[count];
+            for (int read = 0; read < count; )
+            {
+                int got = stream.Read(bytes, read, count - read);
+                if (got == 0)
+                    throw new EndOfStreamException();
+                read += got;
+            }
+            return bytes;
         }
 
         public void Dispose()

@@ -103,7 +103,7 @@ namespace MonitorDataService
 
             string consumptionSQL = string.Empty;
 
-            consumptionSQL += " SELECT date( date) as date, sum(ch1kwh) as ch1kwh";
+            consumptionSQL += " SELECT date( date) as date, sum(" + channelForTotalPanel + ") as ch1kwh";
             consumptionSQL += " FROM monitordata_hourly";
             consumptionSQL = consumptionSQL + " WHERE date(date) >= date('" + now + "','-30 day')";
             consumptionSQL = consumptionSQL + " AND date(date) <= date('" + now + "')";
@@ -117,8 +117,8 @@ namespace MonitorDataService
             {
                 return;
             }
-            // Average daily kWh for the whole house over the last 30 days; the percentage below
-            // divides by it.
+            // Average daily kWh of the total panel channel, the whole house, over the last 30 days;
+            // the percentage below divides by it.
             double totalHouseAvgCost = Convert.ToDouble(totalConsumption.Compute("AVG(ch1kwh)", ""));
 
             string sql = string.Empty;
@@ -132,7 +132,9 @@ namespace MonitorDataService
             DataTable results = helpers.GetDataTable(sql);
 
             string avgCh = "AVG(" + chan + ")";
-            double avg = Convert.ToDouble(results.Compute(avgCh, ""));
+            // With no rows for the channel's device the average is 0.
+            object avgValue = results.Compute(avgCh, "");
+            double avg = avgValue == DBNull.Value ? 0 : Convert.ToDouble(avgValue);
 
             //get today
             string todaysDate = string.Format("{0:yyyy-MM-dd}", nowTime);

@@ -307,10 +307,10 @@ namespace Website.MonitorDataService
                     // PER MINUTE 
                     if (dateType == DateType.Hourly)
                     {
-                        // Minute values are taken to be running meter totals, so max minus min
-                        // over each group gives the energy used in that group. The other periods
-                        // sum values from the hourly table.
-                        query += "max(" + column + ") - min(" + column + ") as " + column + ", ";
+                        // Minute values are taken to be running meter totals, so a group's max
+                        // minus the previous group's max (its own min for the first) gives the
+                        // energy used in that group. The other periods sum the hourly table.
+                        query += "max(" + column + ") - lag(max(" + column + "), 1, min(" + column + ")) over (order by strftime('" + groupBy + "', date)) as " + column + ", ";
                     }
                     else
                     {
@@ -432,14 +432,14 @@ namespace Website.MonitorDataService
             // Get Results
             DataSet resultsData = new DataSet("FinalResults");
 
-            DataTable dt = helpers.GetDataTable(query, chartInfo.DeviceAddress.ToString());
+            DataTable dt = helpers.ConvertColumnToDateTime(helpers.GetDataTable(query, chartInfo.DeviceAddress.ToString()), "date");
 
             resultsData.Tables.Add(dt);
 
             ChartInfo[] allInfos = { chartInfo };
 
-            // The later time, currentTime, is passed as the minimum and currentday as the maximum.
-            KWHResults results = new KWHResults(resultsData, allInfos, chartWidth, chartHeight, dateFormat, currentTime, currentday, dtype, false);
+            // The earlier day, currentday, is the start and currentTime the end.
+            KWHResults results = new KWHResults(resultsData, allInfos, chartWidth, chartHeight, dateFormat, currentday, currentTime, dtype, false);
 
             return results;
         }

@@ -84,7 +84,7 @@ namespace Website.MonitorDataService.Classes
 
 
             string _sql2 = string.Empty;
-            _sql2 += " SELECT date( date) as date, sum(ch1kwh) as ch1kwh";
+            _sql2 += " SELECT date( date) as date, sum(" + primaryDeviceType + ") as ch1kwh";
             _sql2 += " FROM monitordata_hourly";
             // The window is the 31 calendar days from today minus 30 through today, so today's
             // partial day counts toward the average.
@@ -100,8 +100,8 @@ namespace Website.MonitorDataService.Classes
             // only ImageURL, ImageFileName and ChannelDescription have been set by then.
             if (_ptable.Rows.Count == 0)
                 return;
-            // Daily total of ch1kwh on the primary device, taken as the whole-house consumption
-            // that the channel's share is measured against.
+            // Daily total of the total panel channel on the primary device, taken as the
+            // whole-house consumption that the channel's share is measured against.
             double _avgPrimary = Convert.ToDouble(_ptable.Compute("AVG(ch1kwh)",""));
             
 
@@ -124,8 +124,9 @@ namespace Website.MonitorDataService.Classes
             DataTable _table = _helper.GetDataTable(_sql);           
             string _avgExp = "AVG(" + _channelName + ")";
             // The average is over days that have rows, not over 31 days, so days with no readings
-            // do not pull it down.
-            double _avg = Convert.ToDouble(_table.Compute(_avgExp, ""));
+            // do not pull it down; with no rows at all it is 0.
+            object _avgValue = _table.Compute(_avgExp, "");
+            double _avg = _avgValue == DBNull.Value ? 0 : Convert.ToDouble(_avgValue);
             
 
 
@@ -268,7 +269,7 @@ namespace Website.MonitorDataService.Classes
             PercentOfTotalHouseConsumption = Math.Round((_avg / _avgPrimary) * 100, 2);
 
 
-            // The connection is closed only on this path; the early return above leaves it open.
+            // Each query has closed the connection already; this closes it on the full path too.
             _helper.CloseConnection();
         }
     }

@@ -173,6 +173,7 @@ namespace Website.MonitorDataService.Classes
             // The image is rendered into memory and handed over as bytes, so no file is written by
             // this method.
             chart.SaveImage(ms);
+            chart.Dispose();
 
             // Get the Image URL
             MonitorDataReteiever chartRetriever = new MonitorDataReteiever();
@@ -282,6 +283,7 @@ namespace Website.MonitorDataService.Classes
             MemoryStream ms = new MemoryStream();
 
             chart.SaveImage(ms);
+            chart.Dispose();
 
             // Get the Image URL
             MonitorDataReteiever chartRetriever = new MonitorDataReteiever();

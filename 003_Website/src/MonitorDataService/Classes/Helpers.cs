@@ -8,8 +8,8 @@ namespace Website.MonitorDataService.Classes
     public class Helpers
     {
         /// <summary>
-        /// One connection per Helpers instance; each query opens and closes it, so an exception
-        /// mid-query leaves it open.
+        /// One connection per Helpers instance; each query opens it and closes it again, also when
+        /// the query throws.
         /// </summary>
         private readonly SQLiteConnection connection;
         public Helpers()
@@ -46,8 +46,8 @@ namespace Website.MonitorDataService.Classes
 
         public DataRow GetPrimaryDeviceInfo(string applicationID, out string channel)
         {
-            string sql = "SELECT * FROM applications WHERE applicationid = 'HOME'";
-            DataTable dtResults = GetDataTable(sql, "PrimaryDevice");
+            string sql = "SELECT * FROM applications WHERE applicationid = @applicationID";
+            DataTable dtResults = GetParameterizedDataTable(sql, "PrimaryDevice", "@applicationID", applicationID ?? "");
             DataTable dtPrimaryDevice = new DataTable();
             channel = "ch1kwh";
 
@@ -75,7 +75,7 @@ namespace Website.MonitorDataService.Classes
                         {
                             return dtPrimaryDevice.Rows[0];
                         }
-
+                        continue;
                     }
 
                     // The last character is the channel digit and the rest the device address; for
@@ -107,8 +107,8 @@ namespace Website.MonitorDataService.Classes
                             channel = "aux5kwh";
                             break;
                     }
-                    sql = "SELECT * FROM applicationinfo WHERE deviceaddress =" + deviceAdd;
-                    dtPrimaryDevice = GetDataTable(sql, "PrimaryDevice");
+                    sql = "SELECT * FROM applicationinfo WHERE deviceaddress = @deviceAddress";
+                    dtPrimaryDevice = GetParameterizedDataTable(sql, "PrimaryDevice", "@deviceAddress", deviceAdd);
                 }
             }
             // Returns null when no device row is found; the out channel still holds its last
@@ -135,8 +135,14 @@ namespace Website.MonitorDataService.Classes
 
             SQLiteDataAdapter da = new SQLiteDataAdapter(sql, connection);
             DataTable retData = new DataTable(returnTableName);
-            da.Fill(retData);
-            connection.Close();
+            try
+            {
+                da.Fill(retData);
+            }
+            finally
+            {
+                connection.Close();
+            }
 
             return retData;
 
@@ -151,8 +157,14 @@ namespace Website.MonitorDataService.Classes
             cmd.Parameters.AddWithValue(parameterName, parameterValue);
             SQLiteDataAdapter da = new SQLiteDataAdapter(cmd);
             DataTable retData = new DataTable(returnTableName);
-            da.Fill(retData);
-            connection.Close();
+            try
+            {
+                da.Fill(retData);
+            }
+            finally
+            {
+                connection.Close();
+            }
 
             return retData;
 
@@ -172,8 +184,14 @@ namespace Website.MonitorDataService.Classes
 
             SQLiteDataAdapter da = new SQLiteDataAdapter(new SQLiteCommand(sql, connection));
             DataSet retData = new DataSet(returnDataSetName);
-            da.Fill(retData);
-            connection.Close();
+            try
+            {
+                da.Fill(retData);
+            }
+            finally
+            {
+                connection.Close();
+            }
 
             return retData;
         }
@@ -182,8 +200,14 @@ namespace Website.MonitorDataService.Classes
         {
             connection.Open();
             SQLiteCommand cmd = new SQLiteCommand(sql, connection);
-            cmd.ExecuteNonQuery();
-            connection.Close();
+            try
+            {
+                cmd.ExecuteNonQuery();
+            }
+            finally
+            {
+                connection.Close();
+            }
 
         }
 

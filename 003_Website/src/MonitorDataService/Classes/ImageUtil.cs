@@ -36,8 +36,8 @@ namespace Website.MonitorDataService.Classes
 
            
             // The chosen file is re-encoded as PNG whatever its original format.
-            Image bitmap = Image.FromFile(errorPath);
-             file1 = imageToByteArray(bitmap);
+            using (Image bitmap = Image.FromFile(errorPath))
+                file1 = imageToByteArray(bitmap);
            
             return file1;
 
@@ -102,6 +102,7 @@ namespace Website.MonitorDataService.Classes
 
             // Save resized picture
             NewImage.Save(NewFile);
+            NewImage.Dispose();
         }
 
 

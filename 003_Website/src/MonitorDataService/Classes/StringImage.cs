@@ -15,10 +15,11 @@ namespace Website.MonitorDataService.Classes
         {
 
             //first, we will create a dummy bitmap
-            Bitmap bitmap = new Bitmap(1, 1);
+            Bitmap dummy = new Bitmap(1, 1);
 
             //now, create a bitmap to the proper size for the image
-            bitmap = new Bitmap(bitmap, new Size(width, height));
+            Bitmap bitmap = new Bitmap(dummy, new Size(width, height));
+            dummy.Dispose();
 
             //now use a graphics object from our bitmap
             Graphics graphicz = Graphics.FromImage(bitmap);
@@ -40,11 +41,15 @@ namespace Website.MonitorDataService.Classes
             stringFormat.LineAlignment = StringAlignment.Center;
 
             //draw the image
-            graphicz.DrawString(imageText, new Font("Arial", 20), Brushes.Black, new RectangleF(0, 0, width, height), stringFormat);
+            Font font = new Font("Arial", 20);
+            graphicz.DrawString(imageText, font, Brushes.Black, new RectangleF(0, 0, width, height), stringFormat);
 
-            // The Graphics object is not disposed here; the caller owns the returned bitmap and
-            // must dispose it.
+            // The drawing objects are released here; the caller owns the returned bitmap and must
+            // dispose it.
             graphicz.Flush();
+            font.Dispose();
+            stringFormat.Dispose();
+            graphicz.Dispose();
 
             //return the image
             return bitmap;

@@ -36,17 +36,19 @@ namespace Website.MonitorDataService.Classes
             // Passing the address through Int64 means only digits go into the SQL text.
             string DeviceAddress = Convert.ToInt64(drPrimaryDevice["deviceaddress"]).ToString();
 
-            // Newest row by id. If the table has no row for the device, Rows[0] throws.
+            // Newest row by id. Until the device has a row, the latest reading stays empty.
             string sql = "SELECT * FROM monitordata_minute WHERE deviceaddress =" + DeviceAddress + " ORDER BY id DESC Limit 1";
             DataTable dt = helpers.GetDataTable(sql);
 
-            // Watts are truncated to an integer before formatting, and a zero value formats as an
-            // empty string.
-            Watts = Convert.ToInt32(dt.Rows[0]["ch1watt"]).ToString("###.##");
-            Voltage = dt.Rows[0]["volt"].ToString();
-            LastRecordDate = Convert.ToDateTime(dt.Rows[0]["date"].ToString());
-            Ch1Amps = dt.Rows[0]["ch1amps"].ToString();
-            Ch2Amps = dt.Rows[0]["ch2amps"].ToString();
+            // Watts are truncated to an integer before formatting.
+            if (dt.Rows.Count > 0)
+            {
+                Watts = Convert.ToInt32(dt.Rows[0]["ch1watt"]).ToString("##0.##");
+                Voltage = dt.Rows[0]["volt"].ToString();
+                LastRecordDate = Convert.ToDateTime(dt.Rows[0]["date"].ToString());
+                Ch1Amps = dt.Rows[0]["ch1amps"].ToString();
+                Ch2Amps = dt.Rows[0]["ch2amps"].ToString();
+            }
              
             ChartURL = result.ChartURL;
         }
