@@ -1,18 +1,18 @@
 #!/usr/bin/env bash
 # Builds the site, makes the logger stand-in's database where none exists, and serves the site on
 # 127.0.0.1 with fastcgi-mono-server4 behind nginx until stopped.
-# Settings: PORT (8080), FASTCGI_PORT (PORT+1), SITE_ROOT (003_Website/src), DATA_DIR (.run).
+# Settings: PORT (8080), FASTCGI_PORT (PORT+1), SITE_ROOT (src/Website), DATA_DIR (.run).
 set -euo pipefail
 root=$(cd "$(dirname "$0")" && pwd)
 port=${PORT:-8080}
 fastcgi_port=${FASTCGI_PORT:-$((port + 1))}
-site=${SITE_ROOT:-$root/003_Website/src}
+site=${SITE_ROOT:-$root/src/Website}
 data=${DATA_DIR:-$root/.run}
 mkdir -p "$data/tmp"
-dotnet build -nologo -v q "$root/003_Website/src/Website.csproj"
+dotnet build -nologo -v q "$root/src/Website/Website.csproj"
 dotnet build -nologo -v q "$root/stubs/MonitorLogger/MonitorLogger.csproj" -o "$data/logger"
 trap 'kill $(jobs -p) 2> /dev/null' EXIT
-mono "$data/logger/MonitorLogger.exe" "$root/003_Website/src/App_Data/schema.sql" "$data/monitor.db" --follow &
+mono "$data/logger/MonitorLogger.exe" "$root/src/Website/App_Data/schema.sql" "$data/monitor.db" --follow &
 cat > "$data/nginx.conf" <<CONF
 daemon off;
 pid $data/nginx.pid;

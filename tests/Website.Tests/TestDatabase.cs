@@ -22,9 +22,9 @@ namespace Website.Tests
             get
             {
                 string dir = AppDomain.CurrentDomain.BaseDirectory;
-                while (!Directory.Exists(Path.Combine(dir, "003_Website")))
+                while (!Directory.Exists(Path.Combine(dir, "src", "Website")))
                     dir = Path.GetDirectoryName(dir.TrimEnd('/'));
-                return Path.Combine(dir, "003_Website", "src");
+                return Path.Combine(dir, "src", "Website");
             }
         }
 
