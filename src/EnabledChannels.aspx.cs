@@ -30,7 +30,7 @@ public partial class EnabledChannels : System.Web.UI.Page
 
     private void populateDisabledChannels()
     {
-        MonitorDataReteiever r = new MonitorDataReteiever();
+        MonitorDataRetriever r = new MonitorDataRetriever();
         MonitorDataService.ApplicationInfo info = r.GetApplicationInfoAll("HOME");
         SetupProperties prop = new SetupProperties();
         SetupProperties existingProps = prop.Get();

@@ -68,7 +68,7 @@ namespace MonitorDataService
             // Energy columns are named after the channel with a "kwh" suffix; the images and
             // descriptions below use the same naming.
             string chan = channel.Name + "kwh";
-            string quotedChan = MonitorDataReteiever.QuoteIdentifier(chan);
+            string quotedChan = MonitorDataRetriever.QuoteIdentifier(chan);
 
             DateTime nowTime = DateTime.Now;
             string now = string.Format("{0:yyyy-MM-dd}", nowTime);
@@ -95,7 +95,7 @@ namespace MonitorDataService
 
             // A new service instance is created only to store the image bytes in the current
             // session and get back its URL.
-            MonitorDataReteiever retrieverService = new MonitorDataReteiever();
+            MonitorDataRetriever retrieverService = new MonitorDataRetriever();
 
             string path = retrieverService.GetImageURL(imageBytes);
 

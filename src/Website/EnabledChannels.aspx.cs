@@ -42,7 +42,7 @@ namespace Website
         /// </summary>
         private void populateDisabledChannels()
         {
-            MonitorDataReteiever mdr = new MonitorDataReteiever();
+            MonitorDataRetriever mdr = new MonitorDataRetriever();
             ApplicationInfo appinfo = mdr.GetApplicationInfoAll("HOME");
 
             SetupProperties setup = new SetupProperties();

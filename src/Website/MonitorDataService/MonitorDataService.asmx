@@ -1,1 +1,1 @@
-<%@ WebService Language="C#" Class="Website.MonitorDataService.MonitorDataReteiever" %>
+<%@ WebService Language="C#" Class="Website.MonitorDataService.MonitorDataRetriever" %>

@@ -18,7 +18,7 @@ namespace Website.MonitorDataService
     [WebService(Namespace = "http://tempuri.org/")]
     [WebServiceBinding(ConformsTo = WsiProfiles.BasicProfile1_1)]
     [System.ComponentModel.ToolboxItem(false)]
-    public class MonitorDataReteiever : System.Web.Services.WebService
+    public class MonitorDataRetriever : System.Web.Services.WebService
     {
 
         /// <summary>
@@ -27,7 +27,7 @@ namespace Website.MonitorDataService
         /// </summary>
         private Helpers helpers = new Helpers();
 
-        public MonitorDataReteiever()
+        public MonitorDataRetriever()
         {
             // Ties connection cleanup to the service's lifetime, so each request's instance closes
             // its own connection.

@@ -4,7 +4,7 @@ using System.Web.SessionState;
 namespace Website.MonitorDataService
 {
     /// <summary>
-    /// Serves the PNG bytes that MonitorDataReteiever.GetImageURL put into the session under ID.
+    /// Serves the PNG bytes that MonitorDataRetriever.GetImageURL put into the session under ID.
     /// </summary>
     public class ChartImageHandler : IHttpHandler, IReadOnlySessionState
     {

@@ -75,7 +75,7 @@ namespace Website.MonitorDataService.Classes
 
             // Get the image that represents the channel
             byte[] _bytes = ImageUtil.GetImageBytes(ImageFileName, _imageName);
-            MonitorDataReteiever _retriever = new MonitorDataReteiever();
+            MonitorDataRetriever _retriever = new MonitorDataRetriever();
             string _URL = _retriever.GetImageURL(_bytes);
             ImageURL = _URL;
             

@@ -176,7 +176,7 @@ namespace Website.MonitorDataService.Classes
             chart.Dispose();
 
             // Get the Image URL
-            MonitorDataReteiever chartRetriever = new MonitorDataReteiever();
+            MonitorDataRetriever chartRetriever = new MonitorDataRetriever();
             string ChartUrl = chartRetriever.GetImageURL(ms.ToArray());
 
             return ChartUrl;
@@ -286,7 +286,7 @@ namespace Website.MonitorDataService.Classes
             chart.Dispose();
 
             // Get the Image URL
-            MonitorDataReteiever chartRetriever = new MonitorDataReteiever();
+            MonitorDataRetriever chartRetriever = new MonitorDataRetriever();
             string ChartUrl = chartRetriever.GetImageURL(ms.ToArray());
 
             return ChartUrl;

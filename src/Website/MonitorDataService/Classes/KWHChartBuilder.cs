@@ -36,7 +36,7 @@ namespace Website.MonitorDataService.Classes
             chart.Height = height;
 
             // GET SERIES
-            MonitorDataReteiever helper = new MonitorDataReteiever();
+            MonitorDataRetriever helper = new MonitorDataRetriever();
             // Alias names are looked up only for the first ChartInfo's application, so every
             // ChartInfo is expected to share that ApplicationID; an empty chartInfos array throws
             // here.

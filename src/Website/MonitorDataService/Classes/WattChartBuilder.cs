@@ -39,7 +39,7 @@ namespace Website.MonitorDataService.Classes
 
 
             // GET SERIES
-            MonitorDataReteiever helper = new MonitorDataReteiever();
+            MonitorDataRetriever helper = new MonitorDataRetriever();
             // Aliases come only from the first ChartInfo's application, and an empty chartInfos
             // array throws here.
             DataTable dtApplicationInfo = helper.GetApplicationInfoDataTable(chartInfos[0].ApplicationID);

@@ -13,7 +13,7 @@ using System.Data.SQLite;
 
 [System.Web.Services.WebService(Namespace = "http://tempuri.org/")]
 [System.Web.Services.WebServiceBinding(ConformsTo = WsiProfiles.BasicProfile1_1)]
-public class MonitorDataReteiever : System.Web.Services.WebService
+public class MonitorDataRetriever : System.Web.Services.WebService
 {
  
     /// <summary>
@@ -22,7 +22,7 @@ public class MonitorDataReteiever : System.Web.Services.WebService
     /// </summary>
     MonitorDataService.Helpers helpers = new MonitorDataService.Helpers();
 
-    public MonitorDataReteiever()
+    public MonitorDataRetriever()
     {
         // Hooks disposal so the Helpers connection is released when ASP.NET disposes the service
         // instance.
