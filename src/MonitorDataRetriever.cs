@@ -101,17 +101,13 @@ public class MonitorDataRetriever : System.Web.Services.WebService
     public MonitorDataService.WattResults GetLastWattHour(string date, string time, int chartWidth,  int chartHeight, MonitorDataService.ChartInfo[] chartInfos)
     {
     
-        // parsedTime feeds the SQL window; if parsing fails it stays DateTime.MinValue, but the
-        // Parse call on the next line would then throw first.
-        DateTime.TryParse(date + " " + time, out DateTime parsedTime);
-
         DateTime userDateTime = DateTime.Parse(date + " " + time);
 
         DataSet finalResult = new DataSet("FinalResults");
 
         foreach (MonitorDataService.ChartInfo chartInfo in chartInfos)
         {
-            var dateTime = string.Format("{0:yyyy-MM-dd HH:mm:ss}", parsedTime);
+            var dateTime = string.Format("{0:yyyy-MM-dd HH:mm:ss}", userDateTime);
             string sql = "SELECT ";
                         
             foreach (string channel in chartInfo.Channels)
@@ -123,18 +119,11 @@ public class MonitorDataRetriever : System.Web.Services.WebService
             // that time are included too.
             sql += " date FROM monitordata_minute WHERE deviceaddress = " + QuoteNumber(chartInfo.DeviceAddress)  + " AND datetime(date) > datetime('" + dateTime + "','-1 hour')";
 
-            DataTable result = helpers.GetDataTable(sql, chartInfo.DeviceAddress.ToString());
+            DataTable result = helpers.GetDataTable(sql, chartInfo.DeviceAddress);
           
             result = helpers.ConvertColumnToDateTime(result, "date");
 
-            try
-            {
-                finalResult.Tables.Add(result);
-            }
-            catch (Exception e)
-            {
-                throw e;
-            }
+            finalResult.Tables.Add(result);
 
         }
 
@@ -200,7 +189,7 @@ public class MonitorDataRetriever : System.Web.Services.WebService
 
         string from = string.Empty,
                to  = string.Empty,
-               myDateTimeFormat = string.Empty,
+               dateGrouping = string.Empty,
                sqlDateTimeFormat =string.Empty,
                finalResultFormat = string.Empty;
 
@@ -214,36 +203,36 @@ public class MonitorDataRetriever : System.Web.Services.WebService
                 case MonitorDataService.DateType.Hourly:
                     finalResultFormat = "T";
                     sqlDateTimeFormat = "%Y-%m-%d %H:%M";
-                    myDateTimeFormat = "%Y-%m-%d %H:%M";
-                    from = string.Format("{0:yyyy-MM-dd HH:mm:ss}", datetime).ToString();
-                    to = string.Format("{0:yyyy-MM-dd HH:mm:ss}", datetime.AddHours(1)).ToString();
+                    dateGrouping = "%Y-%m-%d %H:%M";
+                    from = string.Format("{0:yyyy-MM-dd HH:mm:ss}", datetime);
+                    to = string.Format("{0:yyyy-MM-dd HH:mm:ss}", datetime.AddHours(1));
                     break;
 
                 case MonitorDataService.DateType.Daily:
                     finalResultFormat = "T";
                     sqlDateTimeFormat = "%Y-%m-%d %H:00";
-                    myDateTimeFormat = "%Y-%m-%d %H:00";
-                    from = string.Format("{0:yyyy-MM-dd HH}", datetime).ToString() + ":00:00";
+                    dateGrouping = "%Y-%m-%d %H:00";
+                    from = string.Format("{0:yyyy-MM-dd HH}", datetime) + ":00:00";
                     // Daily spans 24 hours starting at the whole hour, e.g. 2010-03-05 14:20 gives
                     // 14:00 that day up to 14:00 the next.
-                    to = string.Format("{0:yyyy-MM-dd HH}", datetime.AddDays(1)).ToString() + ":00:00"; //sqlite driver assumes 00:00:00 when it has a date
+                    to = string.Format("{0:yyyy-MM-dd HH}", datetime.AddDays(1)) + ":00:00"; //sqlite driver assumes 00:00:00 when it has a date
                     break;
 
                 case MonitorDataService.DateType.Weekly:
                     finalResultFormat = "MMM dd";
                     sqlDateTimeFormat = "%Y-%m-%d";
-                    myDateTimeFormat = "%Y-%m-%d";
-                    from = string.Format("{0:yyyy-MM-dd}", datetime).ToString();
-                    to = string.Format("{0:yyyy-MM-dd}", datetime.AddDays(7)).ToString(); //sqlite driver assumes 00:00:00 when it has a date
+                    dateGrouping = "%Y-%m-%d";
+                    from = string.Format("{0:yyyy-MM-dd}", datetime);
+                    to = string.Format("{0:yyyy-MM-dd}", datetime.AddDays(7)); //sqlite driver assumes 00:00:00 when it has a date
                     break;
                         
                 case MonitorDataService.DateType.Monthly:
                     finalResultFormat = "MMMM"; //January
                     sqlDateTimeFormat = "%Y-%m";
-                    myDateTimeFormat = "%Y-%m";
-                    from = string.Format("{0:yyyy-MM-dd}", datetime).ToString();
+                    dateGrouping = "%Y-%m";
+                    from = string.Format("{0:yyyy-MM-dd}", datetime);
                     // Monthly covers 12 months from the given day, grouped by calendar month.
-                    to = string.Format("{0:yyyy-MM-dd}", datetime.AddMonths(12)).ToString(); //sqlite driver assumes 00:00:00 when it has a date
+                    to = string.Format("{0:yyyy-MM-dd}", datetime.AddMonths(12)); //sqlite driver assumes 00:00:00 when it has a date
                     break;
 
                 case MonitorDataService.DateType.Yearly:
@@ -251,9 +240,9 @@ public class MonitorDataRetriever : System.Web.Services.WebService
                     // Each year's readings are truncated to January 1 so they group into one
                     // bucket per year; the range covers six years.
                     sqlDateTimeFormat = "%Y-01-01 00:00:00";
-                    myDateTimeFormat = "%Y-01-01 00:00:00";
-                    from = string.Format("{0:yyyy-MM-dd}", datetime).ToString();
-                    to = string.Format("{0:yyyy-MM-dd}", datetime.AddYears(6)).ToString(); //sqlite driver assumes 00:00:00 when it has a date
+                    dateGrouping = "%Y-01-01 00:00:00";
+                    from = string.Format("{0:yyyy-MM-dd}", datetime);
+                    to = string.Format("{0:yyyy-MM-dd}", datetime.AddYears(6)); //sqlite driver assumes 00:00:00 when it has a date
                     break;
             }
 
@@ -277,7 +266,7 @@ public class MonitorDataRetriever : System.Web.Services.WebService
                 }
             }
 
-            sql += "  strftime('" + myDateTimeFormat + "', date) as date ";
+            sql += "  strftime('" + dateGrouping + "', date) as date ";
 
             if (dateType == MonitorDataService.DateType.Hourly)
             {
@@ -290,11 +279,11 @@ public class MonitorDataRetriever : System.Web.Services.WebService
 
             // Both sides are truncated to the same bucket format, so the start bucket is included
             // and the end bucket is not.
-            sql += "strftime('" + myDateTimeFormat + "', date) >= strftime('" + sqlDateTimeFormat + "',  '" + from + "') AND ";
-            sql += "strftime('" + myDateTimeFormat + "', date) < strftime('" + sqlDateTimeFormat + "',  '" + to + "') ";
+            sql += "strftime('" + dateGrouping + "', date) >= strftime('" + sqlDateTimeFormat + "',  '" + from + "') AND ";
+            sql += "strftime('" + dateGrouping + "', date) < strftime('" + sqlDateTimeFormat + "',  '" + to + "') ";
             sql += "AND deviceaddress=" + QuoteNumber(chartInfo.DeviceAddress) + " ";
             sql += "GROUP BY strftime('" + sqlDateTimeFormat + "', date) ";
-            sql += "ORDER BY strftime('" + myDateTimeFormat + "', date);";
+            sql += "ORDER BY strftime('" + dateGrouping + "', date);";
 
             // A chart with no channels gets no table, so dataSet may hold fewer tables than
             // chartInfos has entries.
@@ -311,10 +300,7 @@ public class MonitorDataRetriever : System.Web.Services.WebService
         DateTime fromDate = DateTime.Parse(from);
         DateTime toDate = DateTime.Parse(to);
 
-        MonitorDataService.KWHResults results = new MonitorDataService.KWHResults(dataSet, chartInfos, chartWidth, chartHeight, finalResultFormat, fromDate, toDate, dateType, isStacked);
-
-        
-        return results;
+        return new MonitorDataService.KWHResults(dataSet, chartInfos, chartWidth, chartHeight, finalResultFormat, fromDate, toDate, dateType, isStacked);
 
     }
 
@@ -332,7 +318,7 @@ public class MonitorDataRetriever : System.Web.Services.WebService
         string from = string.Format("{0:yyyy-MM-dd}", userDateTime),
                to = string.Format("{0:yyyy-MM-dd}", subtractedDate),
                sqlDateTimeFormat = "%Y-%m-%d 00:00:00",
-               myDateTimeFormat = "MMM dd";
+               dateFormat = "MMM dd";
              
         MonitorDataService.DateType dateType = MonitorDataService.DateType.Weekly;
 
@@ -340,7 +326,7 @@ public class MonitorDataRetriever : System.Web.Services.WebService
         if (subtractDays == 1)
         {
             sqlDateTimeFormat = "%Y-%m-%d %H:00:00";
-            myDateTimeFormat = "T";
+            dateFormat = "T";
             dateType = MonitorDataService.DateType.Daily;
         }
 
@@ -374,15 +360,13 @@ public class MonitorDataRetriever : System.Web.Services.WebService
 
         DataSet finalResult = new DataSet("FinalResults");
 
-        DataTable result = helpers.ConvertColumnToDateTime(helpers.GetDataTable(sql, chartInfo.DeviceAddress.ToString()), "date");
+        DataTable result = helpers.ConvertColumnToDateTime(helpers.GetDataTable(sql, chartInfo.DeviceAddress), "date");
 
         finalResult.Tables.Add(result);
         
         MonitorDataService.ChartInfo[] chartInfos = new MonitorDataService.ChartInfo[1]{chartInfo};
 
-        var results = new MonitorDataService.KWHResults(finalResult, chartInfos, chartWidth, chartHeight, myDateTimeFormat , subtractedDate, userDateTime, dateType, false);
-
-        return results;
+        return new MonitorDataService.KWHResults(finalResult, chartInfos, chartWidth, chartHeight, dateFormat, subtractedDate, userDateTime, dateType, false);
 
     }
 
@@ -395,9 +379,7 @@ public class MonitorDataRetriever : System.Web.Services.WebService
         // The hour is added to midnight of the parsed date, e.g. "2010-03-05" and "14" give 14:00.
         userDateTime = userDateTime.AddHours(Convert.ToInt32(hour));
        
-        MonitorDataService.KWHResults results = getKWHResults(userDateTime, MonitorDataService.DateType.Hourly, chartInfos, chartWidth, chartHeight, isStacked);
-
-        return results;
+        return getKWHResults(userDateTime, MonitorDataService.DateType.Hourly, chartInfos, chartWidth, chartHeight, isStacked);
 
     }
 
@@ -407,9 +389,7 @@ public class MonitorDataRetriever : System.Web.Services.WebService
 
         DateTime userDateTime = DateTime.Parse(date);
 
-        MonitorDataService.KWHResults results = getKWHResults(userDateTime, MonitorDataService.DateType.Daily, chartInfos, chartWidth, chartHeight, isStacked);
-
-        return results;
+        return getKWHResults(userDateTime, MonitorDataService.DateType.Daily, chartInfos, chartWidth, chartHeight, isStacked);
 
     }
 
@@ -421,9 +401,7 @@ public class MonitorDataRetriever : System.Web.Services.WebService
 
         // The seven-day window starts five days before the given date, so it ends two days after
         // it.
-        MonitorDataService.KWHResults results = getKWHResults(userDateTime.Subtract(new TimeSpan(5, 0, 0, 0)), MonitorDataService.DateType.Weekly, chartInfos, chartWidth, chartHeight, isStacked);
-
-        return results;
+        return getKWHResults(userDateTime.Subtract(new TimeSpan(5, 0, 0, 0)), MonitorDataService.DateType.Weekly, chartInfos, chartWidth, chartHeight, isStacked);
 
     }
 
@@ -433,9 +411,7 @@ public class MonitorDataRetriever : System.Web.Services.WebService
 
         DateTime userDateTime = DateTime.Parse(date);
 
-        MonitorDataService.KWHResults results = getKWHResults(userDateTime, MonitorDataService.DateType.Monthly, chartInfos, chartWidth, chartHeight, isStacked);
-
-        return results;
+        return getKWHResults(userDateTime, MonitorDataService.DateType.Monthly, chartInfos, chartWidth, chartHeight, isStacked);
     }
 
     [WebMethod(EnableSession = true)]
@@ -446,29 +422,24 @@ public class MonitorDataRetriever : System.Web.Services.WebService
         // current culture.
         DateTime userDateTime = DateTime.Parse("01/01/2009");
 
-        MonitorDataService.KWHResults results = getKWHResults(userDateTime, MonitorDataService.DateType.Yearly, chartInfos, chartWidth, chartHeight, isStacked);
-
-        return results;
+        return getKWHResults(userDateTime, MonitorDataService.DateType.Yearly, chartInfos, chartWidth, chartHeight, isStacked);
 
     }
 
     [WebMethod(EnableSession = true)]
     public MonitorDataService.ApplicationInfo GetApplicationInfo(string applicationID)
     {
-        MonitorDataService.ApplicationInfo results = new MonitorDataService.ApplicationInfo(GetApplicationInfoDataTable(applicationID), false);
-        return results;
+        return new MonitorDataService.ApplicationInfo(GetApplicationInfoDataTable(applicationID), false);
     }
 
     public MonitorDataService.ApplicationInfo GetApplicationInfoAll(string applicationID)
     {
-        MonitorDataService.ApplicationInfo results = new MonitorDataService.ApplicationInfo(GetApplicationInfoDataTable(applicationID), true);
-        return results;
+        return new MonitorDataService.ApplicationInfo(GetApplicationInfoDataTable(applicationID), true);
     }
 
     public DataTable GetApplicationInfoDataTable(string applicationID)
     {
-         DataTable info = helpers.GetApplicationInfos(applicationID);
-        return info;
+        return helpers.GetApplicationInfos(applicationID);
     }
 
     [WebMethod(EnableSession = true)]
@@ -480,7 +451,7 @@ public class MonitorDataRetriever : System.Web.Services.WebService
         DataTable appInfoTable = helpers.GetDataTable(appInfoSql);
 
         // Throws if month is outside 1 to 12.
-        int days = DateTime.DaysInMonth(year,Convert.ToInt32(month));
+        int days = DateTime.DaysInMonth(year, month);
 
         string sql = string.Empty;
 
@@ -530,9 +501,7 @@ public class MonitorDataRetriever : System.Web.Services.WebService
             table.PrimaryKey = new DataColumn[1] { table.Columns["date"] };
         }
 
-        MonitorDataService.ConsumptionResult consumptionResult = new MonitorDataService.ConsumptionResult(applicationID, results,  target, chartWidth, chartHeight, month, year);
-
-        return consumptionResult;
+        return new MonitorDataService.ConsumptionResult(applicationID, results,  target, chartWidth, chartHeight, month, year);
 
     }
 
@@ -567,9 +536,7 @@ public class MonitorDataRetriever : System.Web.Services.WebService
             table.PrimaryKey = new DataColumn[1] { table.Columns["date"] };
         }
 
-        MonitorDataService.ConsumptionResult consumptionResult = new MonitorDataService.ConsumptionResult(applicationID, results, target, chartWidth, chartHeight, selecteddate);
-
-        return consumptionResult;
+        return new MonitorDataService.ConsumptionResult(applicationID, results, target, chartWidth, chartHeight, selecteddate);
 
     }
 
@@ -593,8 +560,7 @@ public class MonitorDataRetriever : System.Web.Services.WebService
     [WebMethod(EnableSession = true)]
     public MonitorDataService.ChannelSummary GetSummary(string applicationID, MonitorDataService.Channel channel)
     {
-        MonitorDataService.ChannelSummary results = new MonitorDataService.ChannelSummary(applicationID, channel);
-        return results;
+        return new MonitorDataService.ChannelSummary(applicationID, channel);
     }
 
     public string GetImageURL(byte[] imageBytes)

@@ -98,11 +98,6 @@ namespace Website.MonitorDataService
         public WattResults GetLastWattHour(string date, string time, int chartWidth, int chartHeight, ChartInfo[] chartInfos)
         {
 
-            DateTime temp;
-            // temp is the value actually used in the query. If TryParse fails it stays
-            // DateTime.MinValue, but the Parse on the next line throws first in that case.
-            DateTime.TryParse(date+" "+time,out temp);
-
             DateTime dateTime = DateTime.Parse(date + " " + time);
             DataSet resultsData = new DataSet("FinalResults");
 
@@ -112,7 +107,7 @@ namespace Website.MonitorDataService
 
             foreach (ChartInfo info in chartInfos)
             {
-                rdatetime = string.Format("{0:yyyy-MM-dd HH:mm:ss}", temp);
+                rdatetime = string.Format("{0:yyyy-MM-dd HH:mm:ss}", dateTime);
                 query = "SELECT ";
 
                 foreach (string channel in info.Channels)
@@ -125,17 +120,10 @@ namespace Website.MonitorDataService
                 // after that time are included too.
                 query = query + " date FROM monitordata_minute WHERE deviceaddress = " + Convert.ToInt32(info.DeviceAddress) + " AND datetime(date) > datetime('" + rdatetime + "','-1 hour')";
 
-                dt = helpers.GetDataTable(query, info.DeviceAddress.ToString());
+                dt = helpers.GetDataTable(query, info.DeviceAddress);
                 dt = helpers.ConvertColumnToDateTime(dt, "date");
 
-                try
-                {
-                    resultsData.Tables.Add(dt);
-                }
-                catch (System.Exception ex)
-                {
-                    throw ex;
-                }
+                resultsData.Tables.Add(dt);
 
             }
 
@@ -231,8 +219,8 @@ namespace Website.MonitorDataService
                         // hour.
                         groupBy = "%Y-%m-%d %H:%M";
 
-                        betweenFrom = string.Format("{0:yyyy-MM-dd HH:mm:ss}", datetime).ToString();
-                        betweenTo = string.Format("{0:yyyy-MM-dd HH:mm:ss}", datetime.AddHours(1)).ToString();
+                        betweenFrom = string.Format("{0:yyyy-MM-dd HH:mm:ss}", datetime);
+                        betweenTo = string.Format("{0:yyyy-MM-dd HH:mm:ss}", datetime.AddHours(1));
 
                         break;
                     case DateType.Daily:
@@ -243,10 +231,10 @@ namespace Website.MonitorDataService
                         groupBy = "%Y-%m-%d %H:00";
 
                         //format date for use
-                        betweenFrom = string.Format("{0:yyyy-MM-dd HH}", datetime).ToString() + ":00:00";
+                        betweenFrom = string.Format("{0:yyyy-MM-dd HH}", datetime) + ":00:00";
                         // Starts on the whole hour and runs 24 hours, e.g. 2015-03-04 13:27 gives
                         // 2015-03-04 13:00:00 to 2015-03-05 13:00:00.
-                        betweenTo = string.Format("{0:yyyy-MM-dd HH}", datetime.AddDays(1)).ToString() + ":00:00";
+                        betweenTo = string.Format("{0:yyyy-MM-dd HH}", datetime.AddDays(1)) + ":00:00";
 
                         break;
 
@@ -258,8 +246,8 @@ namespace Website.MonitorDataService
                         dbgrouping = "%Y-%m-%d";
                         groupBy = "%Y-%m-%d";
 
-                        betweenFrom = string.Format("{0:yyyy-MM-dd}", datetime).ToString();
-                        betweenTo = string.Format("{0:yyyy-MM-dd}", datetime.AddDays(7)).ToString();
+                        betweenFrom = string.Format("{0:yyyy-MM-dd}", datetime);
+                        betweenTo = string.Format("{0:yyyy-MM-dd}", datetime.AddDays(7));
 
 
                         break;
@@ -272,9 +260,9 @@ namespace Website.MonitorDataService
                         dbgrouping = "%Y-%m";
                         groupBy = "%Y-%m";
 
-                        betweenFrom = string.Format("{0:yyyy-MM-dd}", datetime).ToString();
+                        betweenFrom = string.Format("{0:yyyy-MM-dd}", datetime);
                         // Twelve months from the start date, one point per calendar month.
-                        betweenTo = string.Format("{0:yyyy-MM-dd}", datetime.AddMonths(12)).ToString();
+                        betweenTo = string.Format("{0:yyyy-MM-dd}", datetime.AddMonths(12));
 
                         break;
                     case DateType.Yearly:
@@ -286,8 +274,8 @@ namespace Website.MonitorDataService
                         // year. The range covers six years.
                         groupBy = "%Y-01-01 00:00:00";
 
-                        betweenFrom = string.Format("{0:yyyy-MM-dd}", datetime).ToString();
-                        betweenTo = string.Format("{0:yyyy-MM-dd}", datetime.AddYears(6)).ToString();
+                        betweenFrom = string.Format("{0:yyyy-MM-dd}", datetime);
+                        betweenTo = string.Format("{0:yyyy-MM-dd}", datetime.AddYears(6));
 
                         break;
                     default:
@@ -300,7 +288,6 @@ namespace Website.MonitorDataService
                 //Append header
 
                 query += "SELECT ";
-                int count = 0;
                 foreach (string channel in info.Channels)
                 {
                     string column = QuoteIdentifier(channel);
@@ -317,7 +304,6 @@ namespace Website.MonitorDataService
                         query += "sum(" + column + ") as " + column + ", ";
 
                     }
-                    count++;
                 }
 
                 query += "  strftime('" + dbgrouping + "', date) as date ";
@@ -348,7 +334,7 @@ namespace Website.MonitorDataService
                 // entry. After that, table positions no longer line up with chartInfos.
                 if (info.Channels.Length > 0)
                 {
-                    DataTable dt = helpers.ConvertColumnToDateTime(helpers.GetDataTable(query, info.DeviceAddress), "date"); ;
+                    DataTable dt = helpers.ConvertColumnToDateTime(helpers.GetDataTable(query, info.DeviceAddress), "date");
                     resultsData.Tables.Add(dt);
                 }
 
@@ -359,9 +345,7 @@ namespace Website.MonitorDataService
             DateTime minDays = DateTime.Parse(betweenFrom);
             DateTime maxDays = DateTime.Parse(betweenTo);
 
-            KWHResults results = new KWHResults(resultsData, chartInfos, chartWidth, chartHeight, dateFormatString, minDays, maxDays, dateType, isStacked);
-
-            return results;
+            return new KWHResults(resultsData, chartInfos, chartWidth, chartHeight, dateFormatString, minDays, maxDays, dateType, isStacked);
 
         }
 
@@ -396,7 +380,6 @@ namespace Website.MonitorDataService
             string query = string.Empty;
 
             query += "SELECT ";
-            int count = 0;
             foreach (string channel in chartInfo.Channels)
             {
                 string column = QuoteIdentifier(channel);
@@ -410,7 +393,6 @@ namespace Website.MonitorDataService
                     query += "sum(" + column + ") as " + column + ", ";
 
                 }
-                count++;
             }
 
             query += "  strftime('" + groupBy + "', date) as date ";
@@ -432,16 +414,14 @@ namespace Website.MonitorDataService
             // Get Results
             DataSet resultsData = new DataSet("FinalResults");
 
-            DataTable dt = helpers.ConvertColumnToDateTime(helpers.GetDataTable(query, chartInfo.DeviceAddress.ToString()), "date");
+            DataTable dt = helpers.ConvertColumnToDateTime(helpers.GetDataTable(query, chartInfo.DeviceAddress), "date");
 
             resultsData.Tables.Add(dt);
 
             ChartInfo[] allInfos = { chartInfo };
 
             // The earlier day, currentday, is the start and currentTime the end.
-            KWHResults results = new KWHResults(resultsData, allInfos, chartWidth, chartHeight, dateFormat, currentday, currentTime, dtype, false);
-
-            return results;
+            return new KWHResults(resultsData, allInfos, chartWidth, chartHeight, dateFormat, currentday, currentTime, dtype, false);
         }
         [WebMethod(true)]
         public KWHResults GetHourlyKWH(string date, string hour, int chartWidth, int chartHeight, ChartInfo[] chartInfos, Boolean isStacked)
@@ -449,8 +429,7 @@ namespace Website.MonitorDataService
             DateTime dateTime = DateTime.Parse(date);
             // hour must be an integer string from 0 to 23; anything non-numeric throws here.
             dateTime = dateTime.AddHours(Convert.ToInt32(hour));
-            KWHResults results = getKWHResults(dateTime, DateType.Hourly, chartInfos, chartWidth, chartHeight, isStacked);
-            return results;
+            return getKWHResults(dateTime, DateType.Hourly, chartInfos, chartWidth, chartHeight, isStacked);
         }
 
         [WebMethod(true)]
@@ -458,8 +437,7 @@ namespace Website.MonitorDataService
         {
             DateTime dateTime = DateTime.Parse(date);
 
-            KWHResults results = getKWHResults(dateTime, DateType.Daily, chartInfos, chartWidth, chartHeight, isStacked);
-            return results;
+            return getKWHResults(dateTime, DateType.Daily, chartInfos, chartWidth, chartHeight, isStacked);
         }
 
         [WebMethod(true)]
@@ -469,8 +447,7 @@ namespace Website.MonitorDataService
 
             // Moves the start back five days, so the seven-day window runs from five days before
             // the date to one day after it.
-            KWHResults results = getKWHResults(dateTime.Subtract(new TimeSpan(5, 0, 0, 0)), DateType.Weekly, chartInfos, chartWidth, chartHeight, isStacked);
-            return results;
+            return getKWHResults(dateTime.Subtract(new TimeSpan(5, 0, 0, 0)), DateType.Weekly, chartInfos, chartWidth, chartHeight, isStacked);
         }
 
         [WebMethod(true)]
@@ -478,8 +455,7 @@ namespace Website.MonitorDataService
         {
             DateTime dateTime = DateTime.Parse(date);
 
-            KWHResults results = getKWHResults(dateTime, DateType.Monthly, chartInfos, chartWidth, chartHeight, isStacked);
-            return results;
+            return getKWHResults(dateTime, DateType.Monthly, chartInfos, chartWidth, chartHeight, isStacked);
         }
 
         [WebMethod(true)]
@@ -490,27 +466,24 @@ namespace Website.MonitorDataService
             DateTime dateTime = DateTime.Parse("01/01/2009");
 
 
-            KWHResults results = getKWHResults(dateTime, DateType.Yearly, chartInfos, chartWidth, chartHeight, isStacked);
-            return results;
+            return getKWHResults(dateTime, DateType.Yearly, chartInfos, chartWidth, chartHeight, isStacked);
         }
 
 
         [WebMethod(true)]
         public ApplicationInfo GetApplicationInfo(string applicationID)
         {
-            ApplicationInfo info = new ApplicationInfo(GetApplicationInfoDataTable(applicationID), false);
-            return info;
+            return new ApplicationInfo(GetApplicationInfoDataTable(applicationID), false);
         }
 
         public ApplicationInfo GetApplicationInfoAll(string applicationID)
         {
-            ApplicationInfo info = new ApplicationInfo(GetApplicationInfoDataTable(applicationID), true);
-            return info;
+            return new ApplicationInfo(GetApplicationInfoDataTable(applicationID), true);
         }
 
         public DataTable GetApplicationInfoDataTable(string applicationID)
         {
-            return helpers.GetApplicationInfos(applicationID);;
+            return helpers.GetApplicationInfos(applicationID);
         }
 
         [WebMethod(true)]
@@ -573,8 +546,7 @@ namespace Website.MonitorDataService
             }
 
 
-            ConsumptionResult results2 = new ConsumptionResult(applicationID, results, target, chartWidth, chartHeight, month, year);
-            return results2;
+            return new ConsumptionResult(applicationID, results, target, chartWidth, chartHeight, month, year);
 
         }
 
@@ -613,8 +585,7 @@ namespace Website.MonitorDataService
             }
 
 
-            ConsumptionResult results2 = new ConsumptionResult(applicationID, results, target, chartWidth, chartHeight, selecteddate);
-            return results2;
+            return new ConsumptionResult(applicationID, results, target, chartWidth, chartHeight, selecteddate);
 
         }
 
@@ -635,12 +606,12 @@ namespace Website.MonitorDataService
             // The highest id is taken as the most recent reading.
             string query = "SELECT ch1watt FROM monitordata_minute Where deviceaddress = " + deviceaddress + " ORDER BY id DESC LIMIT 1";
 
-            DataTable chartdt = helpers.GetDataTable(query);
+            DataTable latestReading = helpers.GetDataTable(query);
 
 
 
             // Throws when the device has no readings at all.
-            return Convert.ToDouble(chartdt.Rows[0]["ch1watt"]);
+            return Convert.ToDouble(latestReading.Rows[0]["ch1watt"]);
         }
 
 
@@ -648,14 +619,13 @@ namespace Website.MonitorDataService
         public ChannelSummary GetSummary(string applicationID, Channel channel)
         {
 
-            ChannelSummary summary = new ChannelSummary(applicationID, channel);
-            return summary;
+            return new ChannelSummary(applicationID, channel);
         }
 
 
 
         public string GetImageURL(byte[] imageBytes) {
-            string myguid = System.Guid.NewGuid().ToString();
+            string id = System.Guid.NewGuid().ToString();
 
 
             Uri uri = Context.Request.Url;
@@ -666,11 +636,11 @@ namespace Website.MonitorDataService
 
 
             string imageURL=uri.AbsoluteUri.Remove(endindex);
-            imageURL = imageURL+"chart.ashx?ID="+myguid;
+            imageURL = imageURL+"chart.ashx?ID="+id;
 
             // The image bytes are kept in session under the GUID, which chart.ashx is expected to
             // look up. The session is available because the web methods enable it.
-            HttpContext.Current.Session[myguid] = imageBytes;
+            HttpContext.Current.Session[id] = imageBytes;
 
 
 
