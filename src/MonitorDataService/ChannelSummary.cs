@@ -89,17 +89,14 @@ namespace MonitorDataService
             string fileSystemBase = helpers.GetDatabasePath();
 
             string photoNotFoundFilePhysical = Path.Combine(fileSystemBase, "noimagefound.gif");
-            string filenameWithPath = photoNotFoundFilePhysical;
 
-            byte[] imageBytes = ImageUtil.GetImageBytes(ImageFileName, filenameWithPath);
+            byte[] imageBytes = ImageUtil.GetImageBytes(ImageFileName, photoNotFoundFilePhysical);
 
             // A new service instance is created only to store the image bytes in the current
             // session and get back its URL.
             MonitorDataRetriever retrieverService = new MonitorDataRetriever();
 
-            string path = retrieverService.GetImageURL(imageBytes);
-
-            ImageURL = path;
+            ImageURL = retrieverService.GetImageURL(imageBytes);
 
             string consumptionSQL = string.Empty;
 
@@ -119,7 +116,7 @@ namespace MonitorDataService
             }
             // Average daily kWh of the total panel channel, the whole house, over the last 30 days;
             // the percentage below divides by it.
-            double totalHouseAvgCost = Convert.ToDouble(totalConsumption.Compute("AVG(ch1kwh)", ""));
+            double totalHouseAvg = Convert.ToDouble(totalConsumption.Compute("AVG(ch1kwh)", ""));
 
             string sql = string.Empty;
             sql += " SELECT date(date) as date, sum(ch1kwh) as ch1kwh, sum(" + quotedChan + ") as " + quotedChan;
@@ -137,7 +134,6 @@ namespace MonitorDataService
             double avg = avgValue == DBNull.Value ? 0 : Convert.ToDouble(avgValue);
 
             //get today
-            string todaysDate = string.Format("{0:yyyy-MM-dd}", nowTime);
 
             List<DataRow> filterRows = new List<DataRow>();
             DataRow[] filteredRows = new DataRow[0];
@@ -149,7 +145,7 @@ namespace MonitorDataService
 
                 // Matches rows on the yyyy-MM-dd text that date() returns; at most one row exists
                 // per day because of GROUP BY.
-                if (date == todaysDate)
+                if (date == now)
                 {
                     filterRows.Add(row);
                 }
@@ -245,12 +241,12 @@ namespace MonitorDataService
 
             if (last60DaysData.Rows.Count > 0)
             {
-                string avgCh2 = "SUM(" + chan + ")";
-                double y = Convert.ToDouble(last60DaysData.Compute(avgCh2, ""));
+                string sumCh = "SUM(" + chan + ")";
+                double previous30 = Convert.ToDouble(last60DaysData.Compute(sumCh, ""));
 
-                EnergyPrevious30 = Math.Round(y, 2);
+                EnergyPrevious30 = Math.Round(previous30, 2);
 
-                EnergyPrevious30Cost = Math.Round((y * cost), 2);
+                EnergyPrevious30Cost = Math.Round((previous30 * cost), 2);
 
             }
 
@@ -258,7 +254,7 @@ namespace MonitorDataService
             AverageDailyEnergyCost = Math.Round(avg * cost, 2);
             // Share of the channel's daily average against the whole-house average, e.g. 2 kWh
             // against 20 kWh gives 10.
-            PercentOfTotalHouseConsumption = Math.Round((avg / totalHouseAvgCost) * 100, 2);
+            PercentOfTotalHouseConsumption = Math.Round((avg / totalHouseAvg) * 100, 2);
             helpers.CloseConnection();
         }
 

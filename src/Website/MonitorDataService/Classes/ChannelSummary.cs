@@ -54,13 +54,13 @@ namespace Website.MonitorDataService.Classes
             string _today = String.Format("{0:yyyy-MM-dd}", _now);
 
 
-            string primaryDeviceType;                        
-            DataRow _pRow = _helper.GetPrimaryDeviceInfo(applicationID, out primaryDeviceType);
-            int _deviceAddressPrimaryEnergyDevice = Convert.ToInt32(_pRow["deviceaddress"]);
-            DataRow _aRow = _helper.GetApplicationSettings(applicationID);
+            string _totalPanelChannel;
+            DataRow _primaryDevice = _helper.GetPrimaryDeviceInfo(applicationID, out _totalPanelChannel);
+            int _deviceAddressPrimaryEnergyDevice = Convert.ToInt32(_primaryDevice["deviceaddress"]);
+            DataRow _appSettings = _helper.GetApplicationSettings(applicationID);
             // A single rate, kwhcost1, prices every cost figure; EnergyToday 4.25 kWh at 0.12
             // gives a cost of 0.51.
-            double _cost = Convert.ToDouble(_aRow["kwhcost1"]);
+            double _cost = Convert.ToDouble(_appSettings["kwhcost1"]);
 
 
             DataRow _appInfo = _helper.GetApplicationInfo(applicationID, _deviceAddress);
@@ -70,30 +70,28 @@ namespace Website.MonitorDataService.Classes
 
             // Make sure there's an image
             string _imagePath = Path.Combine(_helper.GetDatabasePath(), "noimagefound.gif");
-            string _imageName = _imagePath;
 
 
             // Get the image that represents the channel
-            byte[] _bytes = ImageUtil.GetImageBytes(ImageFileName, _imageName);
+            byte[] _bytes = ImageUtil.GetImageBytes(ImageFileName, _imagePath);
             MonitorDataRetriever _retriever = new MonitorDataRetriever();
-            string _URL = _retriever.GetImageURL(_bytes);
-            ImageURL = _URL;
+            ImageURL = _retriever.GetImageURL(_bytes);
             
 
 
 
 
-            string _sql2 = string.Empty;
-            _sql2 += " SELECT date( date) as date, sum(" + primaryDeviceType + ") as ch1kwh";
-            _sql2 += " FROM monitordata_hourly";
+            string _houseSql = string.Empty;
+            _houseSql += " SELECT date( date) as date, sum(" + _totalPanelChannel + ") as ch1kwh";
+            _houseSql += " FROM monitordata_hourly";
             // The window is the 31 calendar days from today minus 30 through today, so today's
             // partial day counts toward the average.
-            _sql2 += " WHERE date(date) >= date('" + _today + "','-30 day')";
-            _sql2 += " AND date(date) <= date('" + _today + "')";
-            _sql2 += " AND deviceaddress = " + _deviceAddressPrimaryEnergyDevice;
-            _sql2 += " GROUP BY date(date)";
+            _houseSql += " WHERE date(date) >= date('" + _today + "','-30 day')";
+            _houseSql += " AND date(date) <= date('" + _today + "')";
+            _houseSql += " AND deviceaddress = " + _deviceAddressPrimaryEnergyDevice;
+            _houseSql += " GROUP BY date(date)";
             
-            DataTable _ptable = _helper.ConvertColumnToDateTime(_helper.GetDataTable(_sql2), "date");
+            DataTable _ptable = _helper.ConvertColumnToDateTime(_helper.GetDataTable(_houseSql), "date");
 
             // With no primary-device rows there is no denominator for the household share, so the
             // method returns early and leaves every figure at zero and CloseConnection uncalled;
@@ -135,20 +133,19 @@ namespace Website.MonitorDataService.Classes
 
 
 
-            string _dateString = string.Format("{0:yyyy-MM-dd}", _now);
-            System.Collections.Generic.List<DataRow> _list1 = new System.Collections.Generic.List<DataRow>();
+            System.Collections.Generic.List<DataRow> _todayList = new System.Collections.Generic.List<DataRow>();
             DataRow[] _energyToday = new DataRow[0];
             foreach (DataRow row in _table.Rows)
             {
                 string _day = row["date"].ToString();
                 // Dates are matched as text, so this relies on date(date) in SQLite returning
-                // yyyy-MM-dd, the same shape as _dateString.
-                if (_day == _dateString)
+                // yyyy-MM-dd, the same shape as _today.
+                if (_day == _today)
                 {
-                    _list1.Add(row);
+                    _todayList.Add(row);
                 }
             }
-            _energyToday = _list1.ToArray();
+            _energyToday = _todayList.ToArray();
             if (_energyToday.Length > 0)
             {
                 DataRow _rowToday = _energyToday[0];
@@ -160,21 +157,19 @@ namespace Website.MonitorDataService.Classes
 
 
 
-            TimeSpan _span2 = new TimeSpan(1, 0, 0, 0);
-            DateTime _date2 = _now.Subtract(_span2);
-            string _yesterday = String.Format("{0:yyyy-MM-dd}", _date2);
+            string _yesterday = String.Format("{0:yyyy-MM-dd}", _now.Subtract(new TimeSpan(1, 0, 0, 0)));
             
-            System.Collections.Generic.List<DataRow> _list2 = new System.Collections.Generic.List<DataRow>();
+            System.Collections.Generic.List<DataRow> _yesterdayList = new System.Collections.Generic.List<DataRow>();
             DataRow[] _energyYesterday = new DataRow[0];
             foreach (DataRow row in _table.Rows)
             {
                 string _day = row["date"].ToString();
                 if (_day == _yesterday)
                 {
-                    _list2.Add(row);
+                    _yesterdayList.Add(row);
                 }
             }
-            _energyYesterday = _list2.ToArray();
+            _energyYesterday = _yesterdayList.ToArray();
             if (_energyYesterday.Length > 0)
             {
                 DataRow _rowYesterday = _energyYesterday[0];
@@ -190,27 +185,25 @@ namespace Website.MonitorDataService.Classes
             // This cutoff keeps the current time of day, while the parsed row dates are at
             // midnight, so the day exactly seven days back is left out; with today included, the
             // total covers seven calendar days.
-            TimeSpan _span3 = new TimeSpan(7, 0, 0, 0);
-            DateTime _date3 = _now.Subtract(_span3);
-            string _day2 = String.Format("{0:yyyy-MM-dd}", _date3);
+            DateTime _past7Start = _now.Subtract(new TimeSpan(7, 0, 0, 0));
 
 
             DataRow[] _past7Days = new DataRow[0];
-            System.Collections.Generic.List<DataRow> _list3 = new System.Collections.Generic.List<DataRow>();
+            System.Collections.Generic.List<DataRow> _past7DaysList = new System.Collections.Generic.List<DataRow>();
             foreach (DataRow row in _table.Rows)
             {               
                 string _format = "yyyy-MM-dd";
                 DateTime _parsedTime = DateTime.ParseExact(row["date"].ToString(), _format, System.Globalization.CultureInfo.InvariantCulture);
-                if (_parsedTime >= _date3)
+                if (_parsedTime >= _past7Start)
                 {
-                    _list3.Add(row);
+                    _past7DaysList.Add(row);
                 }
             }
 
 
 
 
-            _past7Days = _list3.ToArray();
+            _past7Days = _past7DaysList.ToArray();
             if (_past7Days.Length > 0)
             {
                 double _total = 0;
@@ -230,29 +223,25 @@ namespace Website.MonitorDataService.Classes
 
             // The previous period runs from 60 to 30 days back, both ends inclusive, so it holds
             // up to 31 days and shares the day 30 days back with the 31-day window above.
-            TimeSpan _span5 = new TimeSpan(60, 0, 0, 0);
-            DateTime _date5 = _now.Subtract(_span5);
-            TimeSpan _span6 = new TimeSpan(30, 0, 0, 0);
-            DateTime _date6 = _now.Subtract(_span6);
-            string _late = String.Format("{0:yyyy-MM-dd}", _date5);
-            string _early = String.Format("{0:yyyy-MM-dd}", _date6);
+            string _previousFrom = String.Format("{0:yyyy-MM-dd}", _now.Subtract(new TimeSpan(60, 0, 0, 0)));
+            string _previousTo = String.Format("{0:yyyy-MM-dd}", _now.Subtract(new TimeSpan(30, 0, 0, 0)));
 
 
 
-            string _sql3 = string.Empty;
-            _sql3 += " SELECT date(date) as date, sum(ch1kwh) as ch1kwh, sum(" + _channelName + ") as " + _channelName;
-            _sql3 += " FROM monitordata_hourly";
-            _sql3 += " WHERE deviceaddress = " + _deviceAddress;
-            _sql3 += " AND date(date) >= date('" + _late + "')";
-            _sql3 += " AND date(date) <= date('" + _early + "')";
-            _sql3 += " GROUP BY date( date)";
+            string _previousSql = string.Empty;
+            _previousSql += " SELECT date(date) as date, sum(ch1kwh) as ch1kwh, sum(" + _channelName + ") as " + _channelName;
+            _previousSql += " FROM monitordata_hourly";
+            _previousSql += " WHERE deviceaddress = " + _deviceAddress;
+            _previousSql += " AND date(date) >= date('" + _previousFrom + "')";
+            _previousSql += " AND date(date) <= date('" + _previousTo + "')";
+            _previousSql += " GROUP BY date( date)";
 
 
-            DataTable _prev30Days = _helper.ConvertColumnToDateTime(_helper.GetDataTable(_sql3), "date");
+            DataTable _prev30Days = _helper.ConvertColumnToDateTime(_helper.GetDataTable(_previousSql), "date");
             if (_prev30Days.Rows.Count > 0)
             {
-                string _keyWord = "SUM(" + _channelName + ")";
-                double _totalPrev30 = Convert.ToDouble(_prev30Days.Compute(_keyWord, ""));
+                string _sumExp = "SUM(" + _channelName + ")";
+                double _totalPrev30 = Convert.ToDouble(_prev30Days.Compute(_sumExp, ""));
                 EnergyPrevious30 = Math.Round(_totalPrev30, 2);
                 EnergyPrevious30Cost = Math.Round(_totalPrev30 * _cost, 2);
             }
