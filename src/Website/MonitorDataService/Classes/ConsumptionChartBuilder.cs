@@ -16,7 +16,7 @@ namespace Website.MonitorDataService.Classes
         DataSet dataSet;
         int width;
         int height;
-        DataTable estiamteTable;
+        DataTable estimateTable;
         public string ChartUrl;
         public DataTable EstimatedData;
         public DataTable ActualData;
@@ -61,12 +61,11 @@ namespace Website.MonitorDataService.Classes
 
         private string BuildChartDate(string selecteddate)
         {
-            estiamteTable = new DataTable();           
-            Helpers _helpers = new Helpers();
+            estimateTable = new DataTable();           
             DataColumn kwhColumn = new DataColumn("kwh");
             DataColumn dayColumn = new DataColumn("days");
-            estiamteTable.Columns.Add(kwhColumn);
-            estiamteTable.Columns.Add(dayColumn);
+            estimateTable.Columns.Add(kwhColumn);
+            estimateTable.Columns.Add(dayColumn);
 
             DataRow dr;
             // The period is fixed at 30 days whatever the month, so the target reaches
@@ -81,29 +80,29 @@ namespace Website.MonitorDataService.Classes
             for (int i = 1; i < _daysInMonth + 1; i++)
             {
                 _accum += _val;
-                dr = estiamteTable.NewRow();
+                dr = estimateTable.NewRow();
                 string tempDate = date.AddDays(i - 1).ToString("yyyy-MM-dd");
                 dr["days"] = tempDate;
                 dr["kwh"] = _accum;
-                estiamteTable.Rows.Add(dr);
+                estimateTable.Rows.Add(dr);
             }
 
 
 
             // Making "days" the key rejects a repeated day; Clone copies the key and columns, so
             // the actual table takes the same rule.
-            estiamteTable.PrimaryKey = new DataColumn[] { dayColumn };
-            EstimatedData = estiamteTable;
-            DataTable ac = estiamteTable.Clone();
+            estimateTable.PrimaryKey = new DataColumn[] { dayColumn };
+            EstimatedData = estimateTable;
+            DataTable ac = estimateTable.Clone();
             double _sum = 0;
             // _sum is never reset, so each row holds the running total to date, which matches the
             // cumulative target.
-            foreach (DataRow _estDr in estiamteTable.Rows)
+            foreach (DataRow _estDr in estimateTable.Rows)
             {
                 // The stored text is reparsed and formatted again so the Select filter below
                 // always gets a yyyy-MM-dd string whatever the parse culture.
-                DateTime _buggyDate = Convert.ToDateTime(_estDr["days"].ToString());
-                String _day = _buggyDate.ToString("yyyy-MM-dd");
+                DateTime _date = Convert.ToDateTime(_estDr["days"].ToString());
+                String _day = _date.ToString("yyyy-MM-dd");
                 // A day's kWh is summed across all tables in the set, but from each table only the
                 // first matching row is taken; a day missing everywhere adds nothing, so the area
                 // stays flat there.
@@ -132,7 +131,7 @@ namespace Website.MonitorDataService.Classes
             seriesActual.BorderWidth = 2;
 
             Series seriesEst = new Series("Consumption Target");
-            seriesEst.Points.DataBind(estiamteTable.Rows, "days", "kwh", null);
+            seriesEst.Points.DataBind(estimateTable.Rows, "days", "kwh", null);
             seriesEst.ChartType = SeriesChartType.Line;
             seriesEst.XValueType = ChartValueType.Date;
             seriesEst.BorderWidth = 3;
@@ -165,7 +164,6 @@ namespace Website.MonitorDataService.Classes
             chart.Legends["Default"].ShadowOffset = 2;
             chart.Legends["Default"].Docking = Docking.Bottom;
             chart.Legends["Default"].Alignment = StringAlignment.Center;
-            chart.Legends["Default"].Alignment = StringAlignment.Center;
             chart.BorderSkin.SkinStyle = BorderSkinStyle.None;
 
             MemoryStream ms = new MemoryStream();
@@ -177,20 +175,18 @@ namespace Website.MonitorDataService.Classes
 
             // Get the Image URL
             MonitorDataRetriever chartRetriever = new MonitorDataRetriever();
-            string ChartUrl = chartRetriever.GetImageURL(ms.ToArray());
-
-            return ChartUrl;
+            return chartRetriever.GetImageURL(ms.ToArray());
 
         }
 
         private string BuildChart()
         {
-            estiamteTable = new DataTable();
+            estimateTable = new DataTable();
             Helpers _helpers = new Helpers();
             DataColumn kwhColumn = new DataColumn("kwh");
             DataColumn dayColumn = new DataColumn("days");
-            estiamteTable.Columns.Add(kwhColumn);
-            estiamteTable.Columns.Add(dayColumn);
+            estimateTable.Columns.Add(kwhColumn);
+            estimateTable.Columns.Add(dayColumn);
 
             DataRow dr;
             // Uses the month's real length, so the target line ends at estimatedKwh on the last
@@ -201,22 +197,22 @@ namespace Website.MonitorDataService.Classes
             for (int i = 1; i < _daysInMonth + 1; i++)
             {
                 _accum += _val;
-                dr = estiamteTable.NewRow();
+                dr = estimateTable.NewRow();
                 // The key is built as year-month-day text with NumberToString on month and day,
                 // and is compared as text with the data set's "days" values, so both must use the
                 // same padding for a day to match.
                 dr["days"] = year + "-" + _helpers.NumberToString(month) + "-" + _helpers.NumberToString(i);
                 dr["kwh"] = _accum;
-                estiamteTable.Rows.Add(dr);
+                estimateTable.Rows.Add(dr);
             }
 
 
             
-            estiamteTable.PrimaryKey = new DataColumn[] { dayColumn };
-            EstimatedData = estiamteTable;
-            DataTable ac = estiamteTable.Clone();
+            estimateTable.PrimaryKey = new DataColumn[] { dayColumn };
+            EstimatedData = estimateTable;
+            DataTable ac = estimateTable.Clone();
             double _sum = 0;
-            foreach (DataRow _estDr in estiamteTable.Rows)
+            foreach (DataRow _estDr in estimateTable.Rows)
             {
                 foreach (DataTable tempTable in dataSet.Tables)
                 {
@@ -244,7 +240,7 @@ namespace Website.MonitorDataService.Classes
             seriesActual.BorderWidth = 2;
 
             Series seriesEst = new Series("Consumption Target");
-            seriesEst.Points.DataBind(estiamteTable.Rows, "days", "kwh", null);
+            seriesEst.Points.DataBind(estimateTable.Rows, "days", "kwh", null);
             seriesEst.ChartType = SeriesChartType.Line;
             seriesEst.XValueType = ChartValueType.Date;
             seriesEst.BorderWidth = 3;
@@ -277,7 +273,6 @@ namespace Website.MonitorDataService.Classes
             chart.Legends["Default"].ShadowOffset = 2;
             chart.Legends["Default"].Docking = Docking.Bottom;
             chart.Legends["Default"].Alignment = StringAlignment.Center;
-            chart.Legends["Default"].Alignment = StringAlignment.Center;
             chart.BorderSkin.SkinStyle = BorderSkinStyle.None;
 
             MemoryStream ms = new MemoryStream();
@@ -287,9 +282,7 @@ namespace Website.MonitorDataService.Classes
 
             // Get the Image URL
             MonitorDataRetriever chartRetriever = new MonitorDataRetriever();
-            string ChartUrl = chartRetriever.GetImageURL(ms.ToArray());
-
-            return ChartUrl;
+            return chartRetriever.GetImageURL(ms.ToArray());
         }
     }
 }

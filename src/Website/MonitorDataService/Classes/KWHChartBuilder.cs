@@ -48,24 +48,24 @@ namespace Website.MonitorDataService.Classes
                 {
                     // Tables are matched to devices by name, so each DataSet table must be named
                     // with the device address as text; unmatched tables are skipped.
-                    if (chartDT.TableName == chartInfo.DeviceAddress.ToString())
+                    if (chartDT.TableName == chartInfo.DeviceAddress)
                     {
                         // resultAlias[0] below throws when the application has no row for this
                         // device address.
                         DataRow[] resultAlias = dtApplicationInfo.Select("deviceaddress = " + chartInfo.DeviceAddress);
-                        foreach (string chann in chartInfo.Channels)
+                        foreach (string channel in chartInfo.Channels)
                         {
                             // Channel columns follow the pattern "<channel>kwh", and the legend
                             // name sits in "<channel>alias"; for example "ch1kwh" becomes
                             // "ch1alias".
-                            string codeAlias = chann.Replace("kwh", "alias");
+                            string codeAlias = channel.Replace("kwh", "alias");
 
                             Series series = new Series();
                             series.LegendText = resultAlias[0][codeAlias].ToString();
 
                             // Binds x from the "date" column and y from the channel column of
                             // every row.
-                            series.Points.DataBind(chartDT.Rows, "date", chann, "LegendText= "+chann);
+                            series.Points.DataBind(chartDT.Rows, "date", channel, "LegendText= "+channel);
                             if (isStacked)
                                 series.ChartType = SeriesChartType.StackedColumn;
                             else
@@ -117,14 +117,7 @@ namespace Website.MonitorDataService.Classes
 
             using (System.IO.MemoryStream outputStream = new System.IO.MemoryStream())
             {
-                try
-                {
-                    chart.SaveImage(outputStream);
-                }
-                catch (System.Exception ex)
-                {
-                    throw ex;
-                }
+                chart.SaveImage(outputStream);
                 string chartURL = helper.GetImageURL(outputStream.ToArray());
 
 

@@ -22,16 +22,16 @@ namespace Website.MonitorDataService.Classes
             dummy.Dispose();
 
             //now use a graphics object from our bitmap
-            Graphics graphicz = Graphics.FromImage(bitmap);
+            Graphics graphics = Graphics.FromImage(bitmap);
 
             //paint the background
-            graphicz.Clear(System.Drawing.Color.White);
+            graphics.Clear(System.Drawing.Color.White);
 
             //set the smoothing mode to antialias
-            graphicz.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
+            graphics.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
 
             //set the rendering mode to antialias
-            graphicz.TextRenderingHint = System.Drawing.Text.TextRenderingHint.AntiAlias;
+            graphics.TextRenderingHint = System.Drawing.Text.TextRenderingHint.AntiAlias;
 
             //create a stringformat object for center aligning the text
             StringFormat stringFormat = new StringFormat();
@@ -42,14 +42,14 @@ namespace Website.MonitorDataService.Classes
 
             //draw the image
             Font font = new Font("Arial", 20);
-            graphicz.DrawString(imageText, font, Brushes.Black, new RectangleF(0, 0, width, height), stringFormat);
+            graphics.DrawString(imageText, font, Brushes.Black, new RectangleF(0, 0, width, height), stringFormat);
 
             // The drawing objects are released here; the caller owns the returned bitmap and must
             // dispose it.
-            graphicz.Flush();
+            graphics.Flush();
             font.Dispose();
             stringFormat.Dispose();
-            graphicz.Dispose();
+            graphics.Dispose();
 
             //return the image
             return bitmap;

@@ -50,34 +50,26 @@ namespace Website.MonitorDataService.Classes
                 {
                     // Each DataSet table must be named with its device address as text to be
                     // drawn; other tables are ignored.
-                    if (chartDT.TableName.ToString() == chartInfo.DeviceAddress.ToString())
+                    if (chartDT.TableName == chartInfo.DeviceAddress)
                     {
                         DataRow[] resultAlias = dtApplicationInfo.Select("deviceaddress = " + chartInfo.DeviceAddress);
-                        foreach (string chann in chartInfo.Channels)
+                        foreach (string channel in chartInfo.Channels)
                         {
                             // Watt columns are named "<channel>watt", and the alias column swaps
                             // that suffix, so "aux2watt" reads "aux2alias".
-                            string codeAlias = chann.Replace("watt", "alias");
+                            string codeAlias = channel.Replace("watt", "alias");
 
                             var series = new Series();
                             // Throws when no applicationinfo row exists for this device address.
                             series.LegendText = resultAlias[0][codeAlias].ToString();
 
-                            series.Points.DataBind(chartDT.Rows, "date", chann, "");
+                            series.Points.DataBind(chartDT.Rows, "date", channel, "");
                                 series.ChartType = chartDisplayType;
 
                             // DateTime rather than Time keeps the full timestamp on x so minute
                             // intervals below line up across the day.
                             series.XValueType = ChartValueType.DateTime;
-                            try
-                            {
-                                chart.Series.Add(series);
-                            }
-                            catch (Exception ex)
-                            {
-                                var msg = ex.Message;
-                                throw;
-                            }
+                            chart.Series.Add(series);
                           
                         }
 
@@ -122,7 +114,6 @@ namespace Website.MonitorDataService.Classes
             chart.Legends["Default"].LegendStyle = LegendStyle.Table;
             chart.Legends["Default"].ShadowOffset = 2;
             chart.Legends["Default"].Docking = Docking.Bottom;
-            chart.Legends["Default"].Alignment = System.Drawing.StringAlignment.Center;
             chart.Legends["Default"].Alignment = System.Drawing.StringAlignment.Center;
 
             chart.BorderSkin.SkinStyle = BorderSkinStyle.None;
