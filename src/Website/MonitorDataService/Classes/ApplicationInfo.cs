@@ -31,12 +31,12 @@ namespace Website.MonitorDataService.Classes
             {
                 DeviceInfo info = new DeviceInfo();
 
-                foreach (string tempChanel in channelNames)
+                foreach (string channelName in channelNames)
                 {
                     // Assigned on every pass but the value is the same, since it depends only on
                     // the row.
                     info.DeviceAddress = row["deviceaddress"].ToString();
-                    string alias = row[tempChanel + "alias"].ToString();
+                    string alias = row[channelName + "alias"].ToString();
 
                     Boolean isDisabled = false;
                     if (setupProperties.DisabledChannels != null)
@@ -45,14 +45,14 @@ namespace Website.MonitorDataService.Classes
                         {
                             // The stored names carry a KWH suffix and are compared without regard
                             // to case, e.g. ch1 matches "CH1KWH" for the same device address.
-                            if (chan.DeviceAddress.ToString() == info.DeviceAddress && chan.ChannelName.ToUpper() == tempChanel.ToUpper()+"KWH")
+                            if (chan.DeviceAddress.ToString() == info.DeviceAddress && chan.ChannelName.ToUpper() == channelName.ToUpper()+"KWH")
                             {
                                 isDisabled = true;
                             }
                         }
                     }
 
-                    Channel ch = new Channel(tempChanel, alias,Convert.ToInt32(info.DeviceAddress));
+                    Channel ch = new Channel(channelName, alias,Convert.ToInt32(info.DeviceAddress));
                     
 
                     if (includeDisabled)

@@ -90,20 +90,19 @@ namespace Website.MonitorDataService.Classes
   
                 item = new ConsumptionResultData();
                 DateTime date = Convert.ToDateTime(actualDataRow["days"]);
-                double currrentActualKWH = Convert.ToDouble(actualDataRow["kwh"]);
+                double currentActualKWH = Convert.ToDouble(actualDataRow["kwh"]);
                 // Rate and CO2 factor are read anew for each row, so a failed conversion throws on
                 // the first row and no list is built.
                 double kwhCost = Convert.ToDouble(appSettings["kwhcost1"]);
 
-                double toC02PerKWH;
-                toC02PerKWH = Convert.ToDouble(System.Configuration.ConfigurationManager.AppSettings["CO2CalulationValue"]);
+                double co2PerKWH = Convert.ToDouble(System.Configuration.ConfigurationManager.AppSettings["CO2CalulationValue"]);
 
                 double currentEstimatedKWH = Convert.ToDouble(estimatedDataRow["kwh"]);
                 
                 // The chart rows hold running totals, so each day is the difference from the
                 // previous row. Totals of 3.0 then 5.5 give 3.0 for the first day and 2.5 for the
                 // second.
-                double actualKWH = currrentActualKWH - prevActualKWH;
+                double actualKWH = currentActualKWH - prevActualKWH;
                 double estimatedKWH = currentEstimatedKWH - prevEstimatedKWH;
                   
                 item.Date = date;
@@ -111,18 +110,18 @@ namespace Website.MonitorDataService.Classes
                 // 2.456 kWh at 0.2 gives 0.49 cost, not 0.492.
                 item.ActualKWH = Math.Round(actualKWH, 2);
                 item.ActualCost = Math.Round(actualKWH * kwhCost, 2); 
-                item.ActualCO2 = Math.Round(actualKWH * toC02PerKWH, 2); 
+                item.ActualCO2 = Math.Round(actualKWH * co2PerKWH, 2); 
 
               
                 item.EstimatedKWH = Math.Round(estimatedKWH, 2); 
                 item.EstimatedCost = Math.Round(estimatedKWH * kwhCost, 2); 
-                item.EstimatedCO2 = Math.Round(estimatedKWH * toC02PerKWH, 2);  
+                item.EstimatedCO2 = Math.Round(estimatedKWH * co2PerKWH, 2);  
                               
                 
                 ConsumptionData.Add(item);
 
                 // Must come after the item is built so the next row subtracts this row's total.
-                prevActualKWH  = currrentActualKWH;
+                prevActualKWH  = currentActualKWH;
                 prevEstimatedKWH = currentEstimatedKWH;
                
                 i++;

@@ -25,8 +25,8 @@ public class DataSummarizer {
 
         string powerString = "watt";
         Helpers helper = new Helpers();
-        DataRow appvar = helper.GetApplicationSettings(applicationID);
-        double powerCost = Convert.ToDouble(appvar["kwhcost1"]);
+        DataRow appSettings = helper.GetApplicationSettings(applicationID);
+        double powerCost = Convert.ToDouble(appSettings["kwhcost1"]);
         switch (powerType) {
             case PowerType.Watt:
                 powerString = "watt";
@@ -59,9 +59,9 @@ public class DataSummarizer {
                     }
                    
                     double cost = power * powerCost;
-                    string channName = dtApplicationInfo[field + "alias"].ToString();
+                    string channelName = dtApplicationInfo[field + "alias"].ToString();
                    
-                    datasummeryList.Add(new DataSummery(channName, power, cost));
+                    datasummeryList.Add(new DataSummery(channelName, power, cost));
 
                 }
             }
@@ -194,8 +194,8 @@ void Converter(DataSet ds) {
             case DateType.Yearly:
                 // Only calendar years count, so 2 December to 1 January of the next year gives one
                 // row.
-                int cnt = (endDate.Year - startDate.Year);
-                for (int i = 0; i < cnt; i++)
+                int years = (endDate.Year - startDate.Year);
+                for (int i = 0; i < years; i++)
                 {
                     DataRow dr = convertedData.NewRow();
                     dr["date"] = startDate.AddYears(i);
@@ -221,7 +221,7 @@ void Converter(DataSet ds) {
 /// DBNull becomes 0 so empty grid slots add nothing.
 /// </summary>
 private double prepareData(object value) {
-    if (value == (object)DBNull.Value) {
+    if (value == DBNull.Value) {
         value = 0;
     }
     return Convert.ToDouble(value);

@@ -16,27 +16,27 @@ namespace Website.MonitorDataService.Classes
         {
 
           
-            var _DatabasePath = GetDatabasePath();
-            connection = new SQLiteConnection("Data Source=" + _DatabasePath + ";Version=3; Cache Size=3000;");
+            var databasePath = GetDatabasePath();
+            connection = new SQLiteConnection("Data Source=" + databasePath + ";Version=3; Cache Size=3000;");
         }
 
         public string GetDatabasePath()
         {
             // The database path is cached in the session after the first lookup, so this needs an
             // active HttpContext with session state.
-            var _DatabasePath = (string)System.Web.HttpContext.Current.Session["DATABASE_PATH"];
+            var databasePath = (string)System.Web.HttpContext.Current.Session["DATABASE_PATH"];
 
-            if (_DatabasePath == null)
+            if (databasePath == null)
             {
                 var serverSetup = new SetupProperties();
-                SetupProperties setupPropeties = serverSetup.Get();
-                _DatabasePath = setupPropeties.DatabasePath;
-                HttpContext.Current.Session["DATABASE_PATH"] = _DatabasePath;
+                SetupProperties setupProperties = serverSetup.Get();
+                databasePath = setupProperties.DatabasePath;
+                HttpContext.Current.Session["DATABASE_PATH"] = databasePath;
 
 
             }
 
-            return _DatabasePath;
+            return databasePath;
         }
 
         public void CloseConnection()
@@ -79,9 +79,8 @@ namespace Website.MonitorDataService.Classes
                     }
 
                     // The last character is the channel digit and the rest the device address; for
-                    // example "123" gives device "12" and channel "ch1kwh"... wait, "3" gives
-                    // "aux1kwh".
-                    var deviceAdd = totalpanelchannel.Substring(0, totalpanelchannel.Length - 1);
+                    // example "123" gives device "12" and channel "aux1kwh".
+                    var deviceAddress = totalpanelchannel.Substring(0, totalpanelchannel.Length - 1);
                     channel = totalpanelchannel.Substring(totalpanelchannel.Length - 1, 1);
                     switch (channel)
                     {
@@ -108,7 +107,7 @@ namespace Website.MonitorDataService.Classes
                             break;
                     }
                     sql = "SELECT * FROM applicationinfo WHERE deviceaddress = @deviceAddress";
-                    dtPrimaryDevice = GetParameterizedDataTable(sql, "PrimaryDevice", "@deviceAddress", deviceAdd);
+                    dtPrimaryDevice = GetParameterizedDataTable(sql, "PrimaryDevice", "@deviceAddress", deviceAddress);
                 }
             }
             // Returns null when no device row is found; the out channel still holds its last
@@ -310,10 +309,10 @@ namespace Website.MonitorDataService.Classes
             {
                 if (dc.ColumnName == columnName)
                 {
-                    DataColumn dageTimeCloumn;
-                    dageTimeCloumn = new DataColumn(columnName);
-                    dageTimeCloumn.DataType = System.Type.GetType("System.DateTime");
-                    newDataTable.Columns.Add(dageTimeCloumn);
+                    DataColumn dateTimeColumn;
+                    dateTimeColumn = new DataColumn(columnName);
+                    dateTimeColumn.DataType = System.Type.GetType("System.DateTime");
+                    newDataTable.Columns.Add(dateTimeColumn);
                 }
                 else
                 {
@@ -327,14 +326,7 @@ namespace Website.MonitorDataService.Classes
 
             foreach (DataRow drCurrent in dt.Rows)
             {
-                try
-                {
-                    newDataTable.ImportRow(drCurrent);
-                }
-                catch (Exception ex)
-                {
-                    throw ex;
-                }
+                newDataTable.ImportRow(drCurrent);
             }
 
             return newDataTable;

@@ -17,29 +17,29 @@ namespace Website.MonitorDataService.Classes
        public static byte[] GetImageBytes(string path, string errorImagePath)
        {
      
-            byte[] file1;
+            byte[] imageBytes;
 
            
             bool firstFileExist = File.Exists(path);
             bool secondFileExist = File.Exists(errorImagePath);
 
-            string errorPath;
+            string chosenPath;
 
 
             if (firstFileExist)
-                errorPath = path;
+                chosenPath = path;
             else if (secondFileExist)
-                errorPath = errorImagePath;
+                chosenPath = errorImagePath;
             else
-                errorPath = Path.Combine(HttpContext.Current.Server.MapPath("~/"), "images", "noimagefound.gif");
+                chosenPath = Path.Combine(HttpContext.Current.Server.MapPath("~/"), "images", "noimagefound.gif");
 
 
            
             // The chosen file is re-encoded as PNG whatever its original format.
-            using (Image bitmap = Image.FromFile(errorPath))
-                file1 = imageToByteArray(bitmap);
+            using (Image bitmap = Image.FromFile(chosenPath))
+                imageBytes = imageToByteArray(bitmap);
            
-            return file1;
+            return imageBytes;
 
 
         }

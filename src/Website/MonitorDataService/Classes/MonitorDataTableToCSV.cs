@@ -36,8 +36,8 @@ namespace Website.MonitorDataService.Classes
             table.Columns.Add("Watt");
             table.Columns.Add("KWH");
 
-            string[] channs = { "ch1", "ch2", "aux1", "aux2", "aux3", "aux4", "aux5" };
-            foreach (string c in channs)
+            string[] channels = { "ch1", "ch2", "aux1", "aux2", "aux3", "aux4", "aux5" };
+            foreach (string c in channels)
             {
                 foreach (DataRow r in dt.Rows)
                 {
@@ -48,10 +48,10 @@ namespace Website.MonitorDataService.Classes
                     dr["Watt"] = Math.Round(watt, 3);
                     dr["Date"] = r["date"].ToString();
                     dr["KWH"] = r[c + "kwh"].ToString();
-                    string chanName = dtApplicationInfo[c + "alias"].ToString();
+                    string channelName = dtApplicationInfo[c + "alias"].ToString();
                     // Commas in alias names would split the CSV field, so they become " : ".
-                    chanName = chanName.Replace(",", " : ");
-                    dr["Channel Name"] = chanName;
+                    channelName = channelName.Replace(",", " : ");
+                    dr["Channel Name"] = channelName;
                     table.Rows.Add(dr);
                 }
             }          

@@ -30,14 +30,14 @@ namespace Website.MonitorDataService.Classes
             WattChartResult result = builder.GetChart();
             Helpers helpers = new Helpers();
 
-            string temp;
+            string channel;
             // Only the first chart info's application ID is used to find the primary device.
-            DataRow drPrimaryDevice = helpers.GetPrimaryDeviceInfo(chartinfos[0].ApplicationID, out temp);
+            DataRow drPrimaryDevice = helpers.GetPrimaryDeviceInfo(chartinfos[0].ApplicationID, out channel);
             // Passing the address through Int64 means only digits go into the SQL text.
-            string DeviceAddress = Convert.ToInt64(drPrimaryDevice["deviceaddress"]).ToString();
+            string deviceAddress = Convert.ToInt64(drPrimaryDevice["deviceaddress"]).ToString();
 
             // Newest row by id. Until the device has a row, the latest reading stays empty.
-            string sql = "SELECT * FROM monitordata_minute WHERE deviceaddress =" + DeviceAddress + " ORDER BY id DESC Limit 1";
+            string sql = "SELECT * FROM monitordata_minute WHERE deviceaddress =" + deviceAddress + " ORDER BY id DESC Limit 1";
             DataTable dt = helpers.GetDataTable(sql);
 
             // Watts are truncated to an integer before formatting.
