@@ -30,8 +30,8 @@ public partial class EnabledChannels : System.Web.UI.Page
 
     private void populateDisabledChannels()
     {
-        MonitorDataRetriever r = new MonitorDataRetriever();
-        MonitorDataService.ApplicationInfo info = r.GetApplicationInfoAll("HOME");
+        MonitorDataRetriever retriever = new MonitorDataRetriever();
+        MonitorDataService.ApplicationInfo info = retriever.GetApplicationInfoAll("HOME");
         SetupProperties prop = new SetupProperties();
         SetupProperties existingProps = prop.Get();
         foreach (MonitorDataService.DeviceInfo deviceInfo in info.DeviceInfos)
@@ -61,9 +61,7 @@ public partial class EnabledChannels : System.Web.UI.Page
     }
     private void Save()
     {
-        SetupProperties prop1 = new SetupProperties();
-        SetupProperties prop2= new SetupProperties().Get();
-        prop1 = prop2;
+        SetupProperties prop1 = new SetupProperties().Get();
         
         List<DisabledChannel> list = new List<DisabledChannel>();
         for (int i = 0; i < chkListDisabledChannels.Items.Count; i++)
@@ -71,9 +69,9 @@ public partial class EnabledChannels : System.Web.UI.Page
             ListItem item = chkListDisabledChannels.Items[i];
             if (!item.Selected)
             {
-                string[] sArray = item.Value.Split("|".ToCharArray());
-                string devAdd = sArray[0];
-                string chName = sArray[1];
+                string[] channelSettings = item.Value.Split("|".ToCharArray());
+                string devAdd = channelSettings[0];
+                string chName = channelSettings[1];
                 DisabledChannel ch = new DisabledChannel();
                 ch.DeviceAddress = Convert.ToInt32(devAdd);
                 ch.ChannelName = chName + "kwh";
@@ -81,7 +79,6 @@ public partial class EnabledChannels : System.Web.UI.Page
                 
             }
         }
-        prop1.DisabledChannels = null;
         prop1.DisabledChannels = list.ToArray();
         prop1.Save();
     }

@@ -42,8 +42,8 @@ namespace Website
         /// </summary>
         private void populateDisabledChannels()
         {
-            MonitorDataRetriever mdr = new MonitorDataRetriever();
-            ApplicationInfo appinfo = mdr.GetApplicationInfoAll("HOME");
+            MonitorDataRetriever retriever = new MonitorDataRetriever();
+            ApplicationInfo appinfo = retriever.GetApplicationInfoAll("HOME");
 
             SetupProperties setup = new SetupProperties();
             SetupProperties currentSetup = setup.Get();
@@ -55,8 +55,8 @@ namespace Website
                    
                     // The value carries the device address and channel name split by '|', which
                     // Save splits apart again, so a name holding '|' would be cut short.
-                    string channelName = channel.DeviceAddress.ToString() + "|" + channel.Name;
-                    ListItem li = new ListItem(channel.Alias, channelName, true);
+                    string itemValue = channel.DeviceAddress.ToString() + "|" + channel.Name;
+                    ListItem li = new ListItem(channel.Alias, itemValue, true);
                     li.Selected = true;
                     
                     if (currentSetup.DisabledChannels != null && currentSetup.DisabledChannels.Length > 0)
@@ -112,7 +112,6 @@ namespace Website
                 }
             }
 
-            currentSetup.DisabledChannels = null;
             currentSetup.DisabledChannels = disabledChannels.ToArray();
             currentSetup.Save();
 

@@ -27,9 +27,7 @@ namespace Website
 
         public bool IsLocalIpAddress() { 
     
-        bool isLocal = this.Request.IsLocal;
-
-        return isLocal;
+        return this.Request.IsLocal;
 
         }
     }
