@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Website.Tests
 {
-    /// <summary>The service's jobs on the running site, each on a small database the test writes.</summary>
+    /// <summary>The service's web methods on the running site, each on a small database the test writes.</summary>
     [Collection("site")]
     public class ServiceTests : IDisposable
     {
